@@ -1,0 +1,28 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using System;
+
+namespace daldenia.Core.Time
+{
+    public class UTCDateTimeConverter : DateTimeConverterBase
+    {
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            if (value is DateTime)
+            {
+                DateTime dt = (DateTime)value;
+                DateTime utcDt = dt.ToUniversalTime();
+                string json = utcDt.ToString(Time.FORMAT);
+                writer.WriteValue(json);
+                return;
+            }
+
+            throw new Exception("Expected date object value.");
+        }
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            throw new NotSupportedException("Reading dates is not supported by this converter.");
+        }
+    }
+}

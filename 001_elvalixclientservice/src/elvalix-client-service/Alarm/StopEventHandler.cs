@@ -1,0 +1,7 @@
+using daldenia.Core;
+using daldenia.Core.Sync;
+
+namespace daldenia
+{
+    public delegate void StopEventHandler(object sender, StopEventArgs args);
+}

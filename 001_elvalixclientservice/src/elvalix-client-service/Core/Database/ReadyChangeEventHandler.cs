@@ -1,0 +1,4 @@
+namespace daldenia.Database
+{
+    public delegate void ReadyChangeEventHandler(object sender, ReadyChangeEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace daldenia.Database
+{
+    public delegate void VersionChangeEventHandler(object sender, VersionChangeEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace daldenia.Core.Process
+{
+    public delegate void ErrorEventHandler(object sender, ErrorEventArgs args);
+}

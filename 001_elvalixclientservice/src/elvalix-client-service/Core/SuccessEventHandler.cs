@@ -1,0 +1,4 @@
+namespace daldenia.Core
+{
+    public delegate void SuccessEventHandler(object sender, SuccessEventArgs args);
+}

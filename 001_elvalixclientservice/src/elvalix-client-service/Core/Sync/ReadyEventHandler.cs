@@ -1,0 +1,4 @@
+namespace daldenia.Core.Sync
+{
+    public delegate void ReadyEventHandler(object sender, ReadyEventArgs args);
+}

@@ -1,0 +1,4 @@
+namespace daldenia.Dock
+{
+    public delegate void AssociationEventHandler(object sender, AssociationEventArgs args);
+}

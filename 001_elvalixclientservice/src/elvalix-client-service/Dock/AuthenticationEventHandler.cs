@@ -1,0 +1,4 @@
+namespace daldenia.Dock
+{
+    public delegate void AuthenticationEventHandler(object sender, AuthenticationEventArgs args);
+}

@@ -1,0 +1,4 @@
+namespace daldenia.Dock
+{
+    public delegate void DisconnectEventHandler(object sender, DisconnectEventArgs args);
+}

@@ -1,0 +1,4 @@
+namespace daldenia.Dock
+{
+    public delegate void StatusChangeEventHandler(object sender, StatusChangeEventArgs args);
+}

@@ -1,0 +1,4 @@
+namespace daldenia.Parameter
+{
+    delegate void CallbackDone();
+}

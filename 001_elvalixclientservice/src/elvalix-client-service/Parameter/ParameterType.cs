@@ -1,0 +1,13 @@
+using System;
+
+namespace daldenia.Parameter
+{
+    public enum ParameterType
+    {
+        Unknown = 1,
+        Boolean,
+        Number,
+        String,
+        KeyValue
+    }
+}

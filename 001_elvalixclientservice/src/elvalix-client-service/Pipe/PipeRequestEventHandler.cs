@@ -1,0 +1,6 @@
+using daldenia.Pipe;
+
+namespace daldenia.Pipe
+{
+    public delegate void PipeRequestEventHandler(object sender, PipeRequestEventArgs args);
+}

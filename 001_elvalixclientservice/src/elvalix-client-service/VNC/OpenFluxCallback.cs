@@ -1,0 +1,4 @@
+namespace daldenia.VNC
+{
+    public delegate void OpenFluxCallback(VncFlux flux);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace daldenia.VNC
+{
+    public delegate void OpenFluxErrorCallback(Exception error);
+}
