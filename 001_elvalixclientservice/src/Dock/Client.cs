@@ -392,8 +392,4 @@ namespace daldenia.Dock
             DisconnectTask.Success();
         }
     }
-
-    public delegate void StatusChangeEventHandler (Client client, StatusChangeEventArgs args);
-    public delegate void DisconnectEventHandler (Client client, DisconnectEventArgs args);
-    public delegate void AuthenticationEventHandler(Client client, AuthenticationEventArgs args);
 }

@@ -72,10 +72,6 @@ namespace daldenia
 			{
 				this.EquipmentCollector.Stop();
 			}
-			if (this.EquipmentDeviceRebootCollector != null)
-			{
-				this.EquipmentDeviceRebootCollector.Stop();
-			}
 			if (this.AlarmCollector != null)
 			{
 				this.AlarmCollector.Stop();
@@ -147,8 +143,6 @@ namespace daldenia
 
 		public EquipmentCollector EquipmentCollector;
 
-		public DeviceRebootCollector EquipmentDeviceRebootCollector;
-
 		public EquipmentStorage EquipmentStorage;
 
 		public daldenia.Config.Config Config;
@@ -169,7 +163,7 @@ namespace daldenia
 
 		public daldenia.Core.Time.Time TimeManager;
 
-		public daldenia.Time.TimeSynchronizator TimeSynchronizator;
+		public daldenia.Core.Time.TimeSynchronizator TimeSynchronizator;
 
 		public Updater Updater;
 

@@ -96,7 +96,7 @@ namespace daldenia.Core.Cygwin
 
         public string UnixToWindowsPath( string unixPath )
         {
-            string windowsRelativePath = unixPath.Replace( "/", "\\" );
+            string windowsRelativePath = unixPath.Replace( '/', Path.DirectorySeparatorChar );
 
             return this.WINDOWS_ROOT_DIR_PATH + windowsRelativePath;
         }

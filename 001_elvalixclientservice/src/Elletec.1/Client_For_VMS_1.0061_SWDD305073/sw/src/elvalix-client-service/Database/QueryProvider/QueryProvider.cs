@@ -294,8 +294,8 @@ namespace daldenia.Database.QueryProvider
                         oid: oid,
                         code: major.ToString() + "." + minor.ToString(),
                         severity: severity,
-                        eventAt: at,
-                        supportingData: supportingData.ToArray(),
+                        throwAt: at,
+                        datas: supportingData.ToArray(),
                         deviceUuid: deviceUuid,
                         gateUuid: gateUuid
                     );

@@ -1,13 +1,14 @@
 using daldenia.Config;
 using daldenia.Core;
 using daldenia.Database;
+using daldenia.Dock.Request;
 using daldenia.Equipment;
 using System;
 using System.Text.RegularExpressions;
 
-namespace daldenia.Gateway
+namespace daldenia.Dock
 {
-	public class Control
+	public class ClientControl
 	{
 		public bool Associated { get; private set; }
 
@@ -15,7 +16,7 @@ namespace daldenia.Gateway
 
 		private EquipmentStorage EquipmentStorage;
 
-		private Gateway Gateway;
+		private Dock.Client DockClient;
 
 		private Database.Database Database;
 
@@ -23,11 +24,11 @@ namespace daldenia.Gateway
 
 		public event AssociationEventHandler OnAssociation;
 
-		public Control(Core.Watchdog watchdog, EquipmentStorage equipmentStorage, Gateway gateway, Database.Database database, Config.Config config)
+		public ClientControl(Core.Watchdog watchdog, EquipmentStorage equipmentStorage, Dock.Client dockClient, Database.Database database, Config.Config config)
 		{
 			Watchdog = watchdog;
 			EquipmentStorage = equipmentStorage;
-			Gateway = gateway;
+			DockClient = dockClient;
 			Database = database;
 			Config = config;
 		}
@@ -40,7 +41,7 @@ namespace daldenia.Gateway
 
 		private void AssociateToServer(string uuid, string clusterTokenId, string clusterTokenSecret)
 		{
-			GatewayQuery query = new GatewayQuery("association", response =>
+			ClientQuery query = new ClientQuery("association", response =>
 			{
 				// vérification de la réponse
 				if (!response.Success || !response.Has("tokenId") || !response.Has("tokenSecret"))
@@ -78,10 +79,10 @@ namespace daldenia.Gateway
 			query.AddData("label", EquipmentStorage.Computer.Label);
 			query.AddData("clusterTokenId", clusterTokenId);
 			query.AddData("clusterTokenSecret", clusterTokenSecret);
-			query.HandshakeRequired = false;
+			query.AuthenticationRequired = false;
 
 			// envoi de la requête
-			Gateway.SendQuery(query);
+			DockClient.SendQuery(query);
 		}
 		public void Associate(string key, string uuid)
 		{

@@ -1,12 +1,11 @@
 using daldenia.Core;
-using daldenia.Core.Logger;
+using daldenia.Dock.Request;
 using daldenia.VNC;
 using System;
-using System.Collections.Generic;
 
-namespace daldenia.Gateway.Controller
+namespace daldenia.Dock.Controller
 {
-    class VNCController : ServerController
+    class VNCController : ClientController
     {
         private Watchdog Watchdog;
         private VNC.VNC VNC;
@@ -17,7 +16,7 @@ namespace daldenia.Gateway.Controller
             this.VNC = vnc;
         }
 
-        protected void OpenPipeAction (Dictionary<string, object> datas, ServerQuery query)
+        protected void OpenPipeAction (ServerQuery query, ClientResponse response)
         {
             if (!query.Has("port") || !query.Has("device"))
             {
@@ -27,18 +26,16 @@ namespace daldenia.Gateway.Controller
             int port = int.Parse(query.Get("port").ToString());
             string device = query.Get("device").ToString();
 
-            query.Async();
-
             OpenFluxCallback success = delegate(VncFlux flux)
             {
-                query.Add("password", flux.Password);
+                response.AddData("password", flux.Password);
 
-                query.AsyncDoneCallback(true);
+                Client.SendResponse(response);
             };
             
             OpenFluxErrorCallback error = delegate (Exception e)
             {
-                query.ErrorCallback(e);
+                Client.SendResponse(response, e);
             };
 
             try
@@ -51,15 +48,15 @@ namespace daldenia.Gateway.Controller
             }
             catch(Exception e)
             {
-                query.ErrorCallback(e);
+                Client.SendResponse(response, e);
             }
         }
 
-        protected void ClosePipeAction(Dictionary<string, object> datas, ServerQuery query)
+        protected void ClosePipeAction(ServerQuery query, ClientResponse response)
         {
-            if(query.Payload.ContainsKey("device"))
+            if(query.Has("device"))
             {
-                string device = query.Payload["device"].ToString();
+                string device = query.Get("device").ToString();
 
                 try
                 {
@@ -71,13 +68,13 @@ namespace daldenia.Gateway.Controller
                 }
             }
 
-            query.AsyncDoneCallback(true);
+            Client.SendResponse(response);
         }
 
-        public override void Config(Gateway gateway)
+        public override void Config(Client client)
         {
-            gateway.AddQueryAction("vnc.pipe.open", OpenPipeAction);
-            gateway.AddQueryAction("vnc.pipe.close", ClosePipeAction);
+            client.AddQueryAction("vnc.pipe.open", OpenPipeAction);
+            client.AddQueryAction("vnc.pipe.close", ClosePipeAction);
         }
     }
 }

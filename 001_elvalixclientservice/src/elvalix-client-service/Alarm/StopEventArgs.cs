@@ -1,0 +1,11 @@
+using System;
+
+namespace daldenia
+{
+    public class StopEventArgs : EventArgs
+    {
+        public StopEventArgs()
+        {
+        }
+    }
+}
