@@ -15,6 +15,7 @@ namespace alvobex.Pipe
         public event PipeRequestEventHandler OnRequest;
         private readonly ElvalixUi Ui;
         private NamedPipeClientStream Pipe;
+        private StreamReader Reader;
         private bool Running;
         private Thread MainThread;
         private bool DisconnectInProgress = false;
@@ -76,6 +77,9 @@ namespace alvobex.Pipe
                     return;
                 }
 
+                // Un seul lecteur par connexion : un nouveau StreamReader par ligne perdrait les lignes déjà en tampon
+                Reader = new StreamReader(Pipe);
+
                 // Envoi de la demande d'initialisation
                 Send("initialization");
             }
@@ -88,7 +92,7 @@ namespace alvobex.Pipe
                 return;
             }
             
-            string message = new StreamReader(Pipe).ReadLine();
+            string message = Reader.ReadLine();
 
             // Si le message est vide, on est déconnecté
             if (string.IsNullOrEmpty(message))
