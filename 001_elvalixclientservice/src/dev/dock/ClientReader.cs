@@ -74,11 +74,12 @@ namespace daldenia.Dock {
             do {
                 // Récupération des données
                 try {
-                    IAsyncResult beginReadResult = Stream.BeginRead(bytes, 0, ReadLength, null, null);
+                    // ReadAsync : sous Mono 6.8, un BeginRead en attente bloque les BeginWrite de l'écrivain (mono/mono#18865)
+                    IAsyncResult beginReadResult = Stream.ReadAsync(bytes, 0, ReadLength);
                     if (!beginReadResult.AsyncWaitHandle.WaitOne(ReadTimeout, true)) {
                         throw new ReaderTimeoutException();
                     }
-                    readBytesCount = Stream.EndRead(beginReadResult);
+                    readBytesCount = ((System.Threading.Tasks.Task<int>)beginReadResult).GetAwaiter().GetResult();
                     beginReadResult.AsyncWaitHandle.Close();
 
                     if (readBytesCount == 0) {
