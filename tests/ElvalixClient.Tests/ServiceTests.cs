@@ -1,0 +1,24 @@
+using Xunit;
+
+namespace ElvalixClient.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void StartsReachesTheDatabaseAndTheServerThenStops()
+        {
+            using (Farm farm = new Farm())
+            {
+                farm.AddDevices();
+                farm.Associate();
+                daldenia.ElvalixService service = farm.StartService();
+
+                Farm.Until(() => service.Database.Ready, 30, "base de données prête");
+                Farm.Until(() => service.DockClient.Authenticated, 60, "client authentifié");
+                farm.StopService();
+
+                farm.WaitFor("client.stop");
+            }
+        }
+    }
+}
