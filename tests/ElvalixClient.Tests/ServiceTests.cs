@@ -15,6 +15,11 @@ namespace ElvalixClient.Tests
 
                 Farm.Until(() => service.Database.Ready, 30, "base de données prête");
                 Farm.Until(() => service.DockClient.Authenticated, 60, "client authentifié");
+                using (PipeClient ui = new PipeClient())
+                {
+                    ui.Send("initialization");
+                    Assert.Equal("2013.1.0", (string)ui.WaitFor("initialization")["database_version"]);
+                }
                 farm.StopService();
 
                 farm.WaitFor("client.stop");
