@@ -32,7 +32,7 @@ namespace daldenia.Performance
                 serverFromAt = serverToAt;
                 toAt = toAt.Add(interval);
                 serverToAt = serverToAt.Add(interval);
-                if (serverToAt >= now)
+                if (toAt >= now)
                 {
                     break;
                 }
