@@ -253,20 +253,22 @@ namespace ElvalixClient.Tests
 
         private static void WaitForPort(int port)
         {
-            Until(() =>
+            Until(() => IsOpen(port), 30, "port " + port);
+        }
+
+        private static bool IsOpen(int port)
+        {
+            try
             {
-                try
+                using (new TcpClient("127.0.0.1", port))
                 {
-                    using (new TcpClient("127.0.0.1", port))
-                    {
-                        return true;
-                    }
+                    return true;
                 }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }, 30, "port " + port);
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         // The sshd and the robot's VNC server stay up for the whole run.
@@ -274,9 +276,11 @@ namespace ElvalixClient.Tests
         {
             Directory.CreateDirectory(TestsDir);
             Run(Path.Combine(StubsDir, "sshd", "start"));
-            Process vnc = StartProcess("python3", Path.Combine(StubsDir, "device", "vnc.py"));
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => Kill(vnc);
-            WaitForPort(5900);
+            if (!IsOpen(5900))
+            {
+                StartProcess("python3", Path.Combine(StubsDir, "device", "vnc.py"));
+                WaitForPort(5900);
+            }
             return true;
         }
 
