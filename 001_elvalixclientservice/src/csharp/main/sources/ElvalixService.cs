@@ -84,10 +84,6 @@ namespace daldenia
 			{
 				this.ParameterCollector.Stop();
 			}
-			if (this.Config != null)
-			{
-				this.Config.Stop();
-			}
 			if (this.Updater != null)
 			{
 				this.Updater.Stop();
@@ -115,6 +111,10 @@ namespace daldenia
 			if (this.CounterCollector != null)
 			{
 				this.CounterCollector.Stop();
+			}
+			if (this.Config != null)
+			{
+				this.Config.Stop();
 			}
 		}
 

@@ -16,7 +16,7 @@ namespace daldenia.Backup
     {
         private const string DefaultWatchDirPath = @"C:\DelPro\Backup\";
         private const string BackupDirName = "Backup";
-        private const string LogDirName = @"Delpro\Log";
+        private static readonly string LogDirName = Path.Combine("Delpro", "Log");
         private const string DatabaseDirName = "Database";
         private const string DatabaseBakName = "Delpro.bak";
         public string WatchDirPath { get; private set; }
