@@ -14,8 +14,8 @@ using Newtonsoft.Json.Linq;
 
 namespace ElvalixClient.Tests
 {
-    // One farm for one test: a fresh SQL Server stand-in and ELVALIX server stand-in (stubs/),
-    // the sshd and robot VNC stand-ins (shared by all tests), an APPDIR with the Cygwin stand-in,
+    // One farm for one test: fresh SQL Server, ELVALIX server and robot VNC stand-ins (stubs/),
+    // the sshd stand-in (shared by all tests), an APPDIR with the Cygwin stand-in,
     // and the service as ElvalixServiceBuilder builds it (settings: the test project's App.config).
     public class Farm : IDisposable
     {
@@ -42,6 +42,7 @@ namespace ElvalixClient.Tests
 
         private Process DatabaseProcess;
         private Process DockProcess;
+        private Process VncProcess;
         private string[] DockArgs;
 
         public Farm(params string[] dockArgs)
@@ -56,6 +57,8 @@ namespace ElvalixClient.Tests
             this.DockArgs = dockArgs;
             this.StartDatabase();
             this.StartDock();
+            this.VncProcess = StartProcess("python3", Path.Combine(StubsDir, "device", "vnc.py"));
+            WaitForPort(5900);
             this.Sql("INSERT INTO DatabaseInfo (OID, CurrentAppVersion, PrimaryBackupPath) VALUES (1, '2013.1.0', @p0)", Path.Combine(this.Dir, "delpro-backup"));
         }
 
@@ -208,6 +211,7 @@ namespace ElvalixClient.Tests
             this.StopService();
             this.StopDock();
             this.StopDatabase();
+            Kill(this.VncProcess);
         }
 
         public static void Until(Func<bool> condition, int seconds, string what)
@@ -271,16 +275,11 @@ namespace ElvalixClient.Tests
             }
         }
 
-        // The sshd and the robot's VNC server stay up for the whole run.
+        // The sshd stays up for the whole run.
         private static bool StartSharedStandIns()
         {
             Directory.CreateDirectory(TestsDir);
             Run(Path.Combine(StubsDir, "sshd", "start"));
-            if (!IsOpen(5900))
-            {
-                StartProcess("python3", Path.Combine(StubsDir, "device", "vnc.py"));
-                WaitForPort(5900);
-            }
             return true;
         }
 
