@@ -203,28 +203,43 @@ namespace ElvalixClient.Tests
             }
         }
 
-        // The UI as Program.Main runs it, on its own STA thread, once the service's pipe listens. The thread is
-        // background and its forms are never closed (closing them calls Environment.Exit): the test ends by
-        // stopping the service, which ends the UI's pipe client.
+        // The UI as Program.Main builds it, once the service's pipe listens. All the tests' UIs live on one STA thread
+        // with one message loop (Mono's WinForms over X11 is not safe with a message loop per test). Their forms are
+        // never closed (closing them calls Environment.Exit): the test ends by stopping the service, which ends the
+        // UI's pipe client.
         private sealed class Ui
         {
+            private static readonly Lazy<Control> Thread = new Lazy<Control>(() =>
+            {
+                Control dispatcher = null;
+                ManualResetEvent ready = new ManualResetEvent(false);
+                System.Threading.Thread thread = new System.Threading.Thread(() =>
+                {
+                    dispatcher = new Control();
+                    IntPtr handle = dispatcher.Handle;
+                    ready.Set();
+                    Application.Run();
+                });
+                thread.IsBackground = true;
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.WaitOne();
+                return dispatcher;
+            });
+
+            private FirstUseForm[] EarlierFirstUses;
+
             public ElvalixUi App { get; private set; }
 
             public Ui(ElvalixService service)
             {
                 Farm.Until(() => service.Database.Ready, 60, "base de données prête");
-                ManualResetEvent started = new ManualResetEvent(false);
-                Thread thread = new Thread(() =>
+                Thread.Value.Invoke(new Action(() =>
                 {
+                    this.EarlierFirstUses = Application.OpenForms.OfType<FirstUseForm>().ToArray();
                     this.App = new ElvalixUi();
                     this.App.Start();
-                    started.Set();
-                    Application.Run(this.App.MainForm);
-                });
-                thread.IsBackground = true;
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-                started.WaitOne();
+                }));
             }
 
             public T On<T>(Func<T> action)
@@ -237,10 +252,10 @@ namespace ElvalixClient.Tests
                 Farm.Until(() => this.On(condition), 60, what);
             }
 
-            // The first-use form of this UI (those of earlier tests belong to other threads). On the UI thread.
+            // The first-use form of this UI, not one of an earlier test. On the UI thread.
             public FirstUseForm FirstUse()
             {
-                return Application.OpenForms.OfType<FirstUseForm>().FirstOrDefault(f => !f.InvokeRequired);
+                return Application.OpenForms.OfType<FirstUseForm>().Except(this.EarlierFirstUses).FirstOrDefault();
             }
 
             // A control of the overview or of the first-use form, by Name. On the UI thread.
