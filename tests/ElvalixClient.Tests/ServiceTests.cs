@@ -1,3 +1,5 @@
+using System;
+using System.IO.Pipes;
 using Xunit;
 
 namespace ElvalixClient.Tests
@@ -22,7 +24,11 @@ namespace ElvalixClient.Tests
                 }
                 farm.StopService();
 
-                farm.WaitFor("client.stop");
+                Assert.Equal(daldenia.Dock.ClientStatus.Disconnected, service.DockClient.Status);
+                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", daldenia.Pipe.Server.PIPE_NAME, PipeDirection.InOut))
+                {
+                    Assert.ThrowsAny<Exception>(() => pipe.Connect(1000));
+                }
             }
         }
     }
