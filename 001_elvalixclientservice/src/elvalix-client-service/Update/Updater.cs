@@ -15,17 +15,15 @@ namespace daldenia.Update
         private Cygwin Cygwin;
         private Ssh Ssh;
         private Rsync Rsync;
-        private ProcessManager ProcessManager;
         private string UpdateDirPath;
         private CmdProcess Process;
 
-        public Updater(Watchdog watchdog, Cygwin cygwin, Ssh ssh, Rsync rsync, ProcessManager processManager, string appDir)
+        public Updater(Watchdog watchdog, Cygwin cygwin, Ssh ssh, Rsync rsync, string appDir)
         {
             this.Watchdog = watchdog;
             this.Cygwin = cygwin;
             this.Ssh = ssh;
             this.Rsync = rsync;
-            this.ProcessManager = processManager;
             this.UpdateDirPath = Path.Combine(appDir, UpdateDirName);
         }
 
@@ -52,6 +50,7 @@ namespace daldenia.Update
             CmdProcess process = this.Cygwin.PrepareFromBash(cmd, true).Process;
             process.OnDispose += (sender, args) =>
             {
+                this.Process = null;
                 if (!process.Success)
                 {
                     foreach (string error in process.Errors)
@@ -59,7 +58,6 @@ namespace daldenia.Update
                         this.Watchdog.LogError(error);
                     }
                     this.Watchdog.LogError(String.Format("Le téléchargement de la mise à jour {0} a échoué", version));
-                    this.Process = null;
                     return;
                 }
 
@@ -72,12 +70,12 @@ namespace daldenia.Update
         private void Setup(string setupPath)
         {
             this.Watchdog.LogInfo("Lancement de l'installation " + setupPath);
-            this.Process = this.ProcessManager.BuildCmd(setupPath, "", Path.GetDirectoryName(setupPath), true);
-            this.Process.OnDispose += (sender, args) =>
+            // Started on its own: the installer stops this service to replace it, and must outlive it.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(setupPath)
             {
-                this.Process = null;
-            };
-            this.Process.Start();
+                WorkingDirectory = Path.GetDirectoryName(setupPath),
+                UseShellExecute = false
+            });
         }
 
         public void Stop()

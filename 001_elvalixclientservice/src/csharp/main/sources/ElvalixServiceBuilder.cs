@@ -71,7 +71,7 @@ namespace daldenia
 			CounterCollector counterCollector = service.CounterCollector = new CounterCollector(watchdog, dockClient, database, equipmentStorage);
 
 			TimeSynchronizator timeSynchronizator = service.TimeSynchronizator = new TimeSynchronizator(watchdog, time);
-			Updater updater = service.Updater = new Updater(watchdog, cygwin, ssh, rsync, processManager, this.AppDir);
+			Updater updater = service.Updater = new Updater(watchdog, cygwin, ssh, rsync, this.AppDir);
 			VNC.VNC vnc = service.VNC = new VNC.VNC(watchdog, database, equipmentStorage, ssh);
 			Server pipeServer = service.PipeServer = new Server(watchdog);
 			Controller pipeController = service.PipeController = new Controller(pipeServer, dockClientControl, databaseBackuper);
