@@ -5,10 +5,10 @@ reach: ssh -R {remotePort}:{robot ip}:5900).
 Listens on 127.0.0.1:5900 by default and answers each connection with the RFB
 protocol banner "RFB 003.008\\n", as a VNC server does first. It then reads
 what the viewer sends back (its own version line, …) until the viewer closes
-or stays silent for --idle seconds, and logs one line per connection on
+or stays silent for 60 seconds, and logs one line per connection on
 stdout. Python 3 standard library only.
 
-Options: --host (default 127.0.0.1), --port (default 5900), --idle (default 60).
+Option: --port (default 5900).
 Stop it with SIGTERM or SIGINT.
 """
 
@@ -19,13 +19,14 @@ import sys
 import threading
 
 BANNER = b"RFB 003.008\n"
+IDLE = 60.0   # seconds a silent connection is kept open
 
 
-def serve(conn, peer, idle):
+def serve(conn, peer):
     received = b""
     try:
         conn.sendall(BANNER)
-        conn.settimeout(idle)
+        conn.settimeout(IDLE)
         while True:
             try:
                 data = conn.recv(4096)
@@ -44,27 +45,23 @@ def serve(conn, peer, idle):
 
 def main():
     ap = argparse.ArgumentParser(description="Stand-in for a milking robot's VNC server (RFB banner).")
-    ap.add_argument("--host", default="127.0.0.1", help="address to listen on (default 127.0.0.1)")
     ap.add_argument("--port", type=int, default=5900, help="port (default 5900)")
-    ap.add_argument("--idle", type=float, default=60.0,
-                    help="seconds a silent connection is kept open (default 60)")
     args = ap.parse_args()
 
-    family = socket.AF_INET6 if ":" in args.host else socket.AF_INET
-    lsock = socket.socket(family, socket.SOCK_STREAM)
+    lsock = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
     lsock.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    lsock.bind((args.host, args.port))
+    lsock.bind(("127.0.0.1", args.port))
     lsock.listen(16)
 
     def on_signal(signum, frame):
         raise KeyboardInterrupt()
     signal.signal(signal.SIGTERM, on_signal)
     signal.signal(signal.SIGINT, on_signal)
-    print("vnc: listening on %s:%d" % (args.host, args.port), flush=True)
+    print("vnc: listening on 127.0.0.1:%d" % args.port, flush=True)
     try:
         while True:
             conn, peer = lsock.accept()
-            threading.Thread(target=serve, args=(conn, peer, args.idle), daemon=True).start()
+            threading.Thread(target=serve, args=(conn, peer), daemon=True).start()
     except KeyboardInterrupt:
         pass
     finally:

@@ -12,13 +12,12 @@ This stand-in:
     Mono trust it (cert-sync --user), so that the client's SslStream sees
     SslPolicyErrors.None;
   * answers each client query by its action from the state it keeps
-    (associations, equipment, alarms, performances, parameters, counters,
-    backups, SSH keys);
+    (associations, the last alarm time, the performance stamps), and adds the
+    SSH key it receives to the sshd stand-in's authorized keys;
   * logs every message it receives as one JSON line;
   * on a control port, forwards server queries ({"action", "payload"}) to the
     connected client and writes back the client's response as one line
-    ({"control": "state"} / {"control": "status"} answer with its state / its
-    connections instead; stubs/dock/control is a command line for it).
+    (stubs/dock/control is a command line for it).
 
 Python 3 standard library only. Run with --help for the options.
 """
@@ -193,22 +192,13 @@ class State:
         if args.state and os.path.exists(args.state):
             with open(args.state) as f:
                 self.associations = json.load(f).get("associations", {})
-        self.devices = []
-        self.installations = []
-        self.alarms = []
+        self.last_alarm = None      # the last alarm time received
         self.alarm_start = parse_date(args.alarm_start) if args.alarm_start else now - dt.timedelta(days=7)
         self.chunk_stamp = parse_date(args.chunk_stamp) if args.chunk_stamp else \
             floor_date(now - dt.timedelta(hours=3), 3600)
         self.full_history_stamp = parse_date(args.full_history_stamp) if args.full_history_stamp else \
             floor_date(now - dt.timedelta(days=3), 86400)
         self.last_intervals = json.loads(args.last_intervals)
-        self.chunks = {}            # installation or device id -> chunks
-        self.histories = {}         # installation or device id -> performances
-        self.full_last = {"refAt": None, "installations": {}, "devices": {}}
-        self.parameters = {}        # device uuid -> {name: value}
-        self.counters = []
-        self.backup = {"demands": 0, "ends": 0}
-        self.ssh_keys = []
 
     def now(self):
         return dt.datetime.now(dt.timezone.utc) + dt.timedelta(seconds=self.args.clock_offset)
@@ -219,32 +209,6 @@ class State:
             with open(tmp, "w") as f:
                 json.dump({"associations": self.associations}, f, indent=1)
             os.replace(tmp, self.args.state)
-
-    def last_alarm_at(self):
-        """The last alarm time received, else the start time."""
-        times = [parse_date(a["throwAt"]) for a in self.alarms]
-        return max(times) if times else self.alarm_start
-
-    def snapshot(self):
-        with self.lock:
-            return {
-                "clusters": sorted(self.clusters),
-                "associations": self.associations,
-                "devices": self.devices,
-                "installations": self.installations,
-                "alarms": self.alarms,
-                "lastAlarmAt": format_date(self.last_alarm_at()),
-                "chunkStamp": format_date(self.chunk_stamp),
-                "fullHistoryStamp": format_date(self.full_history_stamp),
-                "lastIntervals": self.last_intervals,
-                "chunks": self.chunks,
-                "histories": self.histories,
-                "fullLast": self.full_last,
-                "parameters": self.parameters,
-                "counters": self.counters,
-                "backup": self.backup,
-                "sshKeys": self.ssh_keys,
-            }
 
 
 class Refusal(Exception):
@@ -277,28 +241,22 @@ class Handlers:
         if entry["tokenId"] != str(p["tokenId"]) or \
                 not secrets.compare_digest(entry["tokenSecret"], str(p["tokenSecret"])):
             raise Refusal("invalidToken")
-        conn.token, conn.uuid = secrets.token_hex(24), str(p["uuid"])
+        conn.token = secrets.token_hex(24)
         return {"token": conn.token}
 
     def nothing(self, conn, p):
         return {}
 
-    def equipment_sync(self, conn, p):
-        with self.state.lock:
-            self.state.devices = p["devices"]
-            self.state.installations = p["installations"]
-        return {}
-
     def alarm_info(self, conn, p):
         with self.state.lock:
-            return {"lastAlarmAt": format_date(self.state.last_alarm_at())}
+            return {"lastAlarmAt": format_date(self.state.last_alarm or self.state.alarm_start)}
 
     def alarm_collect(self, conn, p):
-        uuids = p["deviceUuids"]
-        alarms = [{"code": a.get("code"), "level": a.get("level"), "throwAt": format_date(parse_date(a["throwAt"])),
-                   "datas": a.get("datas"), "deviceUuid": uuids[int(a["deviceId"])]} for a in p["alarms"]]
+        times = [parse_date(a["throwAt"]) for a in p["alarms"]]
         with self.state.lock:
-            self.state.alarms.extend(alarms)
+            if self.state.last_alarm:
+                times.append(self.state.last_alarm)
+            self.state.last_alarm = max(times, default=None)
         return {}
 
     def performance_info(self, conn, p):
@@ -307,60 +265,18 @@ class Handlers:
                     "fullHistoryStamp": format_date(self.state.full_history_stamp),
                     "lastIntervals": self.state.last_intervals}
 
-    @staticmethod
-    def store_bags(bags, key, target):
-        """Adds each bag's list (bag[key]) to target[bag id]."""
-        for bag in bags:
-            target.setdefault(str(bag["id"]), []).extend(bag.get(key) or [])
-
     def chunk_collect(self, conn, p):
-        st = self.state
-        with st.lock:
-            self.store_bags(p["installations"] + p["devices"], "chunks", st.chunks)
-            st.chunk_stamp = max(st.chunk_stamp, parse_date(p["lastAt"]))
+        with self.state.lock:
+            self.state.chunk_stamp = max(self.state.chunk_stamp, parse_date(p["lastAt"]))
         return {}
 
     def history_collect(self, conn, p):
-        st = self.state
-        with st.lock:
-            self.store_bags(p["installations"] + p["devices"], "performances", st.histories)
-            st.full_history_stamp = max(st.full_history_stamp, parse_date(p["lastAt"]))
-        return {}
-
-    def full_last_sync(self, conn, p):
-        ref_at = format_date(parse_date(p["refAt"]))
         with self.state.lock:
-            full_last = self.state.full_last
-            if full_last["refAt"] != ref_at:
-                full_last.update({"refAt": ref_at, "installations": {}, "devices": {}})
-            self.store_bags(p["installations"], "performances", full_last["installations"])
-            self.store_bags(p["devices"], "performances", full_last["devices"])
-        return {}
-
-    def parameter_collect(self, conn, p):
-        devices = p["devices"]
-        with self.state.lock:
-            for v in p["values"]:
-                for index, value in (v.get("updated") or {}).items():
-                    self.state.parameters.setdefault(devices[int(index)], {})[v["name"]] = value
-                for index in v.get("removed") or []:
-                    self.state.parameters.get(devices[int(index)], {}).pop(v["name"], None)
-        return {}
-
-    def counter_sync(self, conn, p):
-        with self.state.lock:
-            self.state.counters = p["counters"]
+            self.state.full_history_stamp = max(self.state.full_history_stamp, parse_date(p["lastAt"]))
         return {}
 
     def backup_demand(self, conn, p):
-        with self.state.lock:
-            self.state.backup["demands"] += 1
         return {"demandResult": "accepted"}
-
-    def backup_end(self, conn, p):
-        with self.state.lock:
-            self.state.backup["ends"] += 1
-        return {}
 
     def ssh_set_key(self, conn, p):
         """Adds the key to the sshd stand-in's authorized keys, once."""
@@ -379,8 +295,6 @@ class Handlers:
             user = pwd.getpwnam(SSH_USER)
             for path in (folder, AUTHORIZED_KEYS):
                 os.chown(path, user.pw_uid, user.pw_gid)
-            if key not in self.state.ssh_keys:
-                self.state.ssh_keys.append(key)
         return {}
 
     def table(self):
@@ -389,17 +303,17 @@ class Handlers:
             "authentication": self.authentication,
             "ping": self.nothing,
             "client.stop": self.nothing,
-            "equipment.sync": self.equipment_sync,
+            "equipment.sync": self.nothing,
             "statement.alarm.info": self.alarm_info,
             "statement.alarm.collect": self.alarm_collect,
             "statement.performance.info": self.performance_info,
             "statement.performance.chunk.collect": self.chunk_collect,
             "statement.performance.full-history.collect": self.history_collect,
-            "statement.performance.full-last.sync": self.full_last_sync,
-            "statement.parameter.collect": self.parameter_collect,
-            "statement.counter.sync": self.counter_sync,
+            "statement.performance.full-last.sync": self.nothing,
+            "statement.parameter.collect": self.nothing,
+            "statement.counter.sync": self.nothing,
             "backup.demand": self.backup_demand,
-            "backup.end": self.backup_end,
+            "backup.end": self.nothing,
             "ssh.set-key": self.ssh_set_key,
         }
 
@@ -414,7 +328,6 @@ class Connection:
         self.peer = peer
         self.write_lock = threading.Lock()
         self.token = None
-        self.uuid = None
         self.closed = threading.Event()
 
     def send(self, message):
@@ -535,14 +448,7 @@ class DockServer:
                 self.pending.pop(rid, None)
 
     def control_request(self, request):
-        if request.get("control") == "state":
-            return self.state.snapshot()
-        if request.get("control") == "status":
-            with self.conn_lock:
-                return {"connections": [{"peer": "%s:%s" % c.peer[:2], "authenticated": bool(c.token),
-                                         "uuid": c.uuid} for c in self.connections]}
-        return self.server_query(request["action"], request.get("payload") or {},
-                                 float(request.get("timeout", CONTROL_TIMEOUT)))
+        return self.server_query(request["action"], request.get("payload") or {}, CONTROL_TIMEOUT)
 
     # -- sockets
     def accept(self, lsock, serve):

@@ -19,7 +19,7 @@ tests' own statements:
 Dates are stored as text 'YYYY-MM-DD HH:MM:SS.fff' (local time, like DelPro).
 All connections share one SQLite database, one statement batch at a time.
 
-Usage: python3 sqlserver.py [--port 1433] [--db FILE] [--schema FILE] [--sample FILE]
+Usage: python3 sqlserver.py [--port 1433] [--sample FILE]   (schema.sql beside it is run first)
 
 Python 3 standard library only.
 """
@@ -41,7 +41,6 @@ HERE = os.path.dirname(os.path.abspath(__file__))
 PKT_SQLBATCH = 0x01
 PKT_RPC = 0x03
 PKT_REPLY = 0x04
-PKT_ATTENTION = 0x06
 PKT_LOGIN7 = 0x10
 PKT_PRELOGIN = 0x12
 ST_EOM = 0x01
@@ -61,7 +60,6 @@ DONE_FINAL = 0x00
 DONE_MORE = 0x01
 DONE_ERROR = 0x02
 DONE_COUNT = 0x10
-DONE_ATTN = 0x20
 
 CMD_SELECT = 0xC1
 CMD_COUNTS = {'INSERT': 0xC3, 'DELETE': 0xC4, 'UPDATE': 0xC5}
@@ -582,33 +580,28 @@ COLUMN_TYPES = {'int': bytes([T_INTN, 4]), 'bigint': bytes([T_INTN, 8]), 'float'
 
 def encode_result(names, rows, inferred):
     kinds = []
-    long_text = []   # nvarchar(max) columns, sent as PLP
     for c in range(len(names)):
         values = [r[c] for r in rows if r[c] is not None]
         kinds.append(column_kind(values, inferred[c] if inferred else None))
-        long_text.append(kinds[-1] == 'text' and any(len(text_of(v).encode('utf-16-le')) > 8000 for v in values))
 
     out = bytearray([TOK_COLMETADATA]) + struct.pack('<H', len(names))
-    for name, kind, is_long in zip(names, kinds, long_text):
+    for name, kind in zip(names, kinds):
         out += struct.pack('<IH', 0, 0x0001)   # user type, flags: nullable
         if kind == 'text':
-            out += bytes([T_NVARCHAR]) + struct.pack('<H', 0xFFFF if is_long else 8000) + COLLATION
+            out += bytes([T_NVARCHAR]) + struct.pack('<H', 8000) + COLLATION
         else:
             out += COLUMN_TYPES[kind]
         out += b_varchar(name[:128])
 
     for r in rows:
         out.append(TOK_ROW)
-        for v, kind, is_long in zip(r, kinds, long_text):
+        for v, kind in zip(r, kinds):
             if kind == 'text':
                 if v is None:
-                    out += b'\xff' * (8 if is_long else 2)
+                    out += b'\xff' * 2
                     continue
                 b = text_of(v).encode('utf-16-le')
-                if is_long:   # total length, one chunk, the terminator
-                    out += struct.pack('<Q', len(b)) + (struct.pack('<I', len(b)) + b if b else b'') + b'\0' * 4
-                else:
-                    out += struct.pack('<H', len(b)) + b
+                out += struct.pack('<H', len(b)) + b
             elif v is None:
                 out.append(0)
             elif kind == 'int':
@@ -665,9 +658,6 @@ class Database(object):
         self.conn.create_aggregate('TSQL_AVG', 1, TsqlAvg)
         self.lock = threading.Lock()
         self.columns = {}
-
-    def has_tables(self):
-        return self.conn.execute("SELECT count(*) FROM sqlite_master WHERE type='table'").fetchone()[0] > 0
 
     def load_file(self, path):
         with open(path, encoding='utf-8') as f:
@@ -746,27 +736,12 @@ def read_param(r):
         value = datetime.datetime(1, 1, 1) + datetime.timedelta(days=days, microseconds=ticks * 10 ** 6 // 10 ** scale)
         return name, fmt_dt(value), 'datetime'
     if t == T_NVARCHAR:
-        max_length = r.u16()
+        r.u16()     # max length
         r.take(5)   # collation
-        if max_length == 0xFFFF:
-            raw = read_plp(r)
-        else:
-            length = r.u16()
-            raw = None if length == 0xFFFF else r.take(length)
+        length = r.u16()
+        raw = None if length == 0xFFFF else r.take(length)
         return name, None if raw is None else raw.decode('utf-16-le'), 'text'
     raise SqlError('Parameter %s: data type 0x%02X is not supported by the stand-in.' % (name, t), 8016)
-
-
-def read_plp(r):
-    """A PLP value (nvarchar(max)): total length, then chunks up to a 0 length."""
-    if r.take(8) == b'\xff' * 8:
-        return None
-    chunks = []
-    while True:
-        n = struct.unpack('<I', r.take(4))[0]
-        if n == 0:
-            return b''.join(chunks)
-        chunks.append(r.take(n))
 
 
 # --------------------------------------------------------------------------
@@ -826,8 +801,6 @@ class Session(socketserver.BaseRequestHandler):
                     self.send_message(self.sql_batch(data))
                 elif ptype == PKT_RPC:
                     self.send_message(self.rpc(data))
-                elif ptype == PKT_ATTENTION:
-                    self.send_message(tok_done(TOK_DONE, DONE_ATTN))
                 else:
                     self.send_message(tok_error('Packet type 0x%02X is not supported by the stand-in.' % ptype)
                                       + tok_done(TOK_DONE, DONE_ERROR))
@@ -944,22 +917,16 @@ def main():
     global DB
     ap = argparse.ArgumentParser(description="Stand-in for the farm's DelPro SQL Server (TDS 7.4 on SQLite).")
     ap.add_argument('--port', type=int, default=1433, help='TCP port on 127.0.0.1 (default 1433)')
-    ap.add_argument('--db', default=':memory:', help='SQLite database file (default: in memory)')
-    ap.add_argument('--schema', default=os.path.join(HERE, 'schema.sql'),
-                    help='SQL run at start when the database has no tables (default: schema.sql beside this file)')
-    ap.add_argument('--sample', help='SQL run after the schema when the database was empty (e.g. sample.sql)')
+    ap.add_argument('--sample', help='SQL run after schema.sql (e.g. sample.sql)')
     args = ap.parse_args()
 
-    DB = Database(args.db)
-    if DB.has_tables():
-        sys.stderr.write('sqlserver: %s already has tables; schema and sample not loaded\n' % args.db)
-    else:
-        DB.load_file(args.schema)
-        if args.sample:
-            DB.load_file(args.sample)
+    DB = Database(':memory:')
+    DB.load_file(os.path.join(HERE, 'schema.sql'))
+    if args.sample:
+        DB.load_file(args.sample)
 
     server = Server(('127.0.0.1', args.port), Session)
-    sys.stderr.write('sqlserver: DelPro stand-in listening on 127.0.0.1:%d (db %s)\n' % (args.port, args.db))
+    sys.stderr.write('sqlserver: DelPro stand-in listening on 127.0.0.1:%d\n' % args.port)
     sys.stderr.flush()
     try:
         server.serve_forever()
