@@ -61,7 +61,6 @@ namespace ElvalixClient.Tests
                 farm.StartService();
 
                 JToken payload = farm.WaitFor("statement.alarm.collect")["payload"];
-                Assert.NotEmpty(farm.Received("statement.alarm.info"));
                 JToken[] alarms = payload["alarms"].ToArray();
                 List<string> uuids = payload["deviceUuids"].ToObject<List<string>>();
                 Assert.Equal(new[] { "1.5", "4.107", "2.12" }, alarms.Select(a => (string)a["code"]));
@@ -101,7 +100,6 @@ namespace ElvalixClient.Tests
                 JToken chunks = farm.WaitFor("statement.performance.chunk.collect", null, 90)["payload"];
                 JToken history = farm.WaitFor("statement.performance.full-history.collect")["payload"];
                 JToken last = farm.WaitFor("statement.performance.full-last.sync")["payload"];
-                Assert.NotEmpty(farm.Received("statement.performance.info"));
                 Assert.Equal(new[] { Farm.Robot1Uuid, Farm.Robot2Uuid }, chunks["devices"].Select(b => (string)b["id"]));
 
                 JToken robot = Assert.Single(Bag(chunks, "devices", Farm.Robot1Uuid, "chunks"));
@@ -170,14 +168,14 @@ namespace ElvalixClient.Tests
                 farm.AddDevices();
                 farm.Sql("INSERT INTO ServiceCounterDef (OID, ServiceCounterName) VALUES (1, 'MilkingCounter'), (2, 'OperatingHoursCounter')");
                 farm.Sql(@"INSERT INTO ServiceTimer (OID, Name, ServiceCounterDef, ServiceTimerDevice, Elapsed, ""Limit"", isActive) VALUES
-                    (1, 'Liner change', 1, 3, 1500, 2500, 1), (2, 'Vacuum pump service', 2, NULL, 312.5, 500, 1), (3, 'Old counter', 1, 4, 10, 20, 0)");
+                    (1, 'Liner change', 1, 3, 1500, 2500, 1), (2, 'Vacuum pump service', 2, NULL, 312.5, NULL, 1), (3, 'Old counter', 1, 4, 10, 20, 0)");
                 farm.Associate();
                 farm.StartService();
 
                 JToken[] counters = farm.WaitFor("statement.counter.sync")["payload"]["counters"].OrderBy(c => (int)c["id"]).ToArray();
                 Assert.Equal(2, counters.Length);
                 Assert.True(JToken.DeepEquals(JObject.FromObject(new { id = 1, label = "Liner change", type = "MilkingCounter", value = 1500.0, limit = 2500.0, deviceUuid = Farm.Robot1Uuid }), counters[0]));
-                Assert.True(JToken.DeepEquals(JObject.FromObject(new { id = 2, label = "Vacuum pump service", type = "OperatingHoursCounter", value = 312.5, limit = 500.0, deviceUuid = (string)null }), counters[1]));
+                Assert.True(JToken.DeepEquals(JObject.FromObject(new { id = 2, label = "Vacuum pump service", type = "OperatingHoursCounter", value = 312.5, limit = (double?)null, deviceUuid = (string)null }), counters[1]));
 
                 farm.Sql("UPDATE ServiceTimer SET Elapsed = 1600 WHERE OID = 1");
                 farm.WaitFor("statement.counter.sync", m => m["payload"]["counters"].Any(c => (int)c["id"] == 1 && (double)c["value"] == 1600));

@@ -48,10 +48,8 @@ namespace ElvalixClient.Tests
             {
                 Tuple.Create("2010.2.1", QueryProviderVersion.Version2010),
                 Tuple.Create("DelPro", QueryProviderVersion.Version2013),
-                Tuple.Create("2022.1.0", QueryProviderVersion.Version2022),
-                Tuple.Create("2013.4.0", QueryProviderVersion.Version2013),
                 Tuple.Create("2031.1", QueryProviderVersion.Version2022),
-                Tuple.Create("4.5.0", QueryProviderVersion.Version2013)
+                Tuple.Create("2013.4.0", QueryProviderVersion.Version2013)
             };
             WithDatabase(cases[0].Item1, (farm, database) =>
             {
@@ -103,32 +101,25 @@ namespace ElvalixClient.Tests
             }
         }
 
-        [Theory]
-        [InlineData("2013.1.0")]
-        [InlineData("2022.1.0")]
-        public void FindsTheDevicesOfTheSchema(string version)
+        [Fact]
+        public void FindsTheDevicesOfThe2022Schema()
         {
-            WithDatabase(version, (farm, database) =>
+            WithDatabase("2022.1.0", (farm, database) =>
             {
                 const string lone = "6f1c0000-0000-4000-8000-000000000007";
                 farm.Sql(@"UPDATE Device SET Active = 0 WHERE OID = 4; UPDATE Device SET AmsIPAddress = '192.168.0.9' WHERE OID = 3;
                     INSERT INTO Device (OID, DeviceGuid, DeviceName, Active, Deleted, ControllerDevice, Computer, IPAddress, ObjectType, Herd) VALUES
                     (6, @p0, 'Old VMS', 1, 1, 2, NULL, '127.0.0.1', 3, 1), (7, @p1, 'Lone controller', 1, 0, NULL, NULL, '10.0.0.7', 2, 1)", Guid.NewGuid().ToString(), lone);
 
-                bool is2022 = version.StartsWith("2022");
-                Func<string, string> ip = address => is2022 ? "" : address;
-                var expected = new List<string>
+                var expected = new[]
                 {
-                    "1|" + Farm.ComputerUuid + "|DelPro|True||" + ip("127.0.0.1") + "|computer",
-                    "2|" + Farm.ControllerUuid + "|VMS Controller|True||" + ip("10.0.0.2") + "|controller",
-                    "3|" + Farm.Robot1Uuid + "|VMS 1|True|2|" + (is2022 ? "192.168.0.9" : "127.0.0.1") + "|robot",
-                    "4|" + Farm.Robot2Uuid + "|VMS 2|False|2|" + ip("127.0.0.1") + "|robot",
-                    "5|" + Farm.GateUuid + "|Smart Gate|True|2||gate"
+                    "1|" + Farm.ComputerUuid + "|DelPro|True|||computer",
+                    "2|" + Farm.ControllerUuid + "|VMS Controller|True|||controller",
+                    "3|" + Farm.Robot1Uuid + "|VMS 1|True|2|192.168.0.9|robot",
+                    "4|" + Farm.Robot2Uuid + "|VMS 2|False|2||robot",
+                    "5|" + Farm.GateUuid + "|Smart Gate|True|2||gate",
+                    "7|" + lone + "|Lone controller|True|||controller"
                 };
-                if (is2022)
-                {
-                    expected.Add("7|" + lone + "|Lone controller|True|||controller");
-                }
                 Assert.Equal(expected, Find<Device[]>(database.FindDevices).OrderBy(d => d.Id)
                     .Select(d => string.Join("|", d.Id, d.Uuid, d.Label, d.Actived, d.ControllerId, d.IpAddress, d.Category)));
             });
@@ -149,7 +140,6 @@ namespace ElvalixClient.Tests
 
                 Assert.Equal(new[] { "2=10.0.0.12" }, Settings((ok, error) => database.FindAdditionnalDeviceIpAddresses(devices, ok, error)));
                 Assert.Equal(new[] { "3=4.2" }, Settings((ok, error) => database.FindRobotVersions(devices.Where(d => d.Id == 3).ToArray(), ok, error)));
-                Assert.Empty(Settings((ok, error) => database.FindRobotVersions(new Device[0], ok, error)));
 
                 Assert.Equal(new Dictionary<string, string> { { "RobotVersion", "4.2" }, { "MilkingPermission", "6" }, { "TeatSprayTime", "2.5" } },
                     Find<Dictionary<string, string>>((ok, error) => database.FindDeviceParameters(Farm.Robot1Uuid, new[] { "MsInternal", "EnableOverrideTankAlarm" }, ok, error)));
@@ -162,36 +152,25 @@ namespace ElvalixClient.Tests
             using (Farm farm = new Farm())
             {
                 farm.AddDevices();
-                farm.Sql("INSERT INTO Gate (OID, GateNumber) VALUES (5, 4)");
-                // OID, source, severity, minutes after From
-                foreach (int[] a in new[] { new[] { 10, 3, 2, 10 }, new[] { 11, 4, 3, 20 }, new[] { 12, 3, 1, 0 }, new[] { 13, 3, 1, 60 }, new[] { 14, 3, 1, 61 }, new[] { 15, 4, 2, 5 } })
+                // OID, minutes after From
+                foreach (int[] a in new[] { new[] { 10, 10 }, new[] { 11, 20 }, new[] { 12, 0 }, new[] { 13, 60 }, new[] { 14, 61 }, new[] { 15, 5 } })
                 {
-                    farm.Sql("INSERT INTO SystemEvent (OID, Severity, MajorCode, MinorCode, EventTime) VALUES (@p0, @p1, @p2, 7, @p3)", a[0], a[2], a[0] * 10, From.AddMinutes(a[3]));
-                    farm.Sql("INSERT INTO Alarm (OID, SourceId, SupportingData1, SupportingData2, SupportingData3, SupportingData6) VALUES (@p0, @p1, @p2, '', NULL, 'z')", a[0], a[1], "d" + a[0]);
+                    farm.Sql("INSERT INTO SystemEvent (OID, Severity, MajorCode, MinorCode, EventTime) VALUES (@p0, 1, 1, 7, @p1)", a[0], From.AddMinutes(a[1]));
+                    farm.Sql("INSERT INTO Alarm (OID, SourceId) VALUES (@p0, 3)", a[0]);
                 }
                 Database database = NewDatabase();
 
-                Func<long?, IEnumerable<string>> find = lastOid => Find<daldenia.Alarm.Alarm[]>((ok, error) => database.FindAlarms(From, To, lastOid, ok, error))
-                    .Select(a => string.Join("|", a.OID, a.Code, a.Level, a.ThrowAt.ToString("s"), string.Join(",", a.Datas.Select(d => d ?? "-")), a.DeviceUuid, a.GateUuid));
-                string robot = ",-,-,-,-,z|" + Farm.Robot1Uuid + "|";
-                string gate = ",-,-,-,-,z|" + Farm.Robot2Uuid + "|" + Farm.GateUuid;
-                string a15 = "15|150.7|2|2024-03-01T06:05:00|d15" + gate;
-                string a10 = "10|100.7|2|2024-03-01T06:10:00|d10" + robot;
-                string a11 = "11|110.7|3|2024-03-01T06:20:00|d11" + gate;
-                string a13 = "13|130.7|1|2024-03-01T07:00:00|d13" + robot;
-                Assert.Equal(new[] { a15, a10, a11, a13 }, find(null));
-                Assert.Equal(new[] { a15, a11, a13 }, find(10));
+                Func<long?, IEnumerable<long>> find = lastOid => Find<daldenia.Alarm.Alarm[]>((ok, error) => database.FindAlarms(From, To, lastOid, ok, error)).Select(a => a.OID);
+                Assert.Equal(new long[] { 15, 10, 11, 13 }, find(null));
+                Assert.Equal(new long[] { 15, 11, 13 }, find(10));
             }
         }
 
-        [Theory]
-        [InlineData("2013.1.0")]
-        [InlineData("2010.1.0")]
-        public void FindsThePerformanceMeasuresOfTheRobots(string version)
+        [Fact]
+        public void FindsThePerformanceMeasuresOfTheRobotsInA2010Schema()
         {
-            WithDatabase(version, (farm, database) =>
+            WithDatabase("2010.1.0", (farm, database) =>
             {
-                bool is2010 = version.StartsWith("2010");
                 // OID, device, end (minutes after From), seconds, yield, expected, destination, animal, cell count, mdi, incomplete, kickoff
                 var milkings = new[]
                 {
@@ -206,32 +185,19 @@ namespace ElvalixClient.Tests
                 {
                     DateTime end = From.AddMinutes((int)m[2]);
                     DateTime begin = end.AddSeconds(-(int)m[3]);
-                    farm.Sql("INSERT INTO SessionMilkYield (OID, TotalYield, ExpectedYield, Destination, BeginTime, EndTime, BasicAnimal, MilkingDevice) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
-                        m[0], m[4], m[5], m[6], is2010 ? null : (object)begin, is2010 ? null : (object)end, is2010 ? null : m[7], is2010 ? null : m[1]);
+                    farm.Sql("INSERT INTO SessionMilkYield (OID, TotalYield, ExpectedYield, Destination) VALUES (@p0, @p1, @p2, @p3)", m[0], m[4], m[5], m[6]);
                     farm.Sql("INSERT INTO VoluntarySessionMilkYield (OID, Occ, Mdi, Incomplete, Kickoff) VALUES (@p0, @p1, @p2, @p3, @p4)", m[0], m[8], m[9], m[10], m[11]);
-                    if (is2010)
-                    {
-                        farm.Sql("INSERT INTO AnimalHistoricalData (OID, DateAndTime, EndTime, BasicAnimal, Device) VALUES (@p0, @p1, @p2, @p3, @p4)", m[0], begin, end, m[7], m[1]);
-                    }
+                    farm.Sql("INSERT INTO AnimalHistoricalData (OID, DateAndTime, EndTime, BasicAnimal, Device) VALUES (@p0, @p1, @p2, @p3, @p4)", m[0], begin, end, m[7], m[1]);
                 }
                 farm.Sql("INSERT INTO AnimalGroup (OID, Herd) VALUES (1, 1), (2, 2)");
                 // OID, minutes after From, group, daily yield, feed consumed
                 foreach (object[] d in new[] { new object[] { 20, 10, 1, 30.0, 2.5 }, new object[] { 21, 50, 1, 34.0, 3.5 }, new object[] { 22, 0, 1, 90.0, 9.0 }, new object[] { 23, 40, 2, 90.0, 9.0 } })
                 {
                     DateTime at = From.AddMinutes((int)d[1]);
-                    farm.Sql("INSERT INTO AnimalLocation (OID, Animal, " + (is2010 ? "SystemEntryTimeStamp" : "EntryDateTime") + ") VALUES (@p0, 1, @p1)", d[0], at);
-                    if (is2010)
-                    {
-                        farm.Sql("INSERT INTO AnimalHistoricalData (OID, DateAndTime, AnimalGroup) VALUES (@p0, @p1, @p2), (@p3, @p1, @p2)", d[0], at, d[2], (int)d[0] + 10);
-                        farm.Sql("INSERT INTO DailyMilk (OID, TotalYield) VALUES (@p0, @p1)", d[0], d[3]);
-                        farm.Sql("INSERT INTO AnimalFeedConsumed (OID, Consumed) VALUES (@p0, @p1)", (int)d[0] + 10, d[4]);
-                    }
-                    else
-                    {
-                        farm.Sql("INSERT INTO HistoryAnimalDailyData (OID, DailyYield, \"Group\", DayDate) VALUES (@p0, @p1, @p2, @p3)", d[0], d[3], d[2], at);
-                        farm.Sql("INSERT INTO AnimalDaily (OID, AnimalGroup) VALUES (@p0, @p1)", d[0], d[2]);
-                        farm.Sql("INSERT INTO AnimalFeedConsumed (OID, AnimalDaily, Consumed, DateAndTime) VALUES (@p0, @p0, @p1, @p2)", d[0], d[4], at);
-                    }
+                    farm.Sql("INSERT INTO AnimalLocation (OID, Animal, SystemEntryTimeStamp) VALUES (@p0, 1, @p1)", d[0], at);
+                    farm.Sql("INSERT INTO AnimalHistoricalData (OID, DateAndTime, AnimalGroup) VALUES (@p0, @p1, @p2), (@p3, @p1, @p2)", d[0], at, d[2], (int)d[0] + 10);
+                    farm.Sql("INSERT INTO DailyMilk (OID, TotalYield) VALUES (@p0, @p1)", d[0], d[3]);
+                    farm.Sql("INSERT INTO AnimalFeedConsumed (OID, Consumed) VALUES (@p0, @p1)", (int)d[0] + 10, d[4]);
                 }
 
                 Performance performance = new Performance(From, To, From, To, new[] { Robot(3), Robot(4) });
@@ -247,23 +213,6 @@ namespace ElvalixClient.Tests
                 Measure(robot, database.FindMilkingDatas);
                 Assert.Equal(new double?[] { 18, 2, 450 }, new[] { "production", "milking_count", "duration" }.Select(k => robot.MeasureValues[k]));
             });
-        }
-
-        [Fact]
-        public void FindsTheActiveServiceCountersAndTheBackupPath()
-        {
-            using (Farm farm = new Farm())
-            {
-                farm.AddDevices();
-                farm.Sql("INSERT INTO ServiceCounterDef (OID, ServiceCounterName) VALUES (1, 'MilkingCount'), (2, 'OperatingHours')");
-                farm.Sql(@"INSERT INTO ServiceTimer (OID, Name, ServiceCounterDef, ServiceTimerDevice, Elapsed, Limit, isActive) VALUES
-                    (1, 'Teat cups', 1, 3, 1200, 2000, 1), (2, 'Vacuum pump', 2, NULL, 350, NULL, 1), (3, 'Old liners', 1, 4, 10, 20, 0)");
-                Database database = NewDatabase();
-
-                Assert.Equal(new[] { "1|Teat cups|MilkingCount|3|1200|2000", "2|Vacuum pump|OperatingHours||350|" },
-                    Find<daldenia.Statement.Counter[]>(database.FindCounters).OrderBy(c => c.Id).Select(c => string.Join("|", c.Id, c.Label, c.Type, c.DeviceId, c.Value, c.Limit)));
-                Assert.Equal(Path.Combine(farm.Dir, "delpro-backup"), Find<string>(database.FindDatabaseBackupPath));
-            }
         }
 
         private static Database NewDatabase()

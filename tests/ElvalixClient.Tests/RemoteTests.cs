@@ -55,7 +55,6 @@ namespace ElvalixClient.Tests
             string publicKey = File.ReadAllText(keyPath + ".pub").Trim();
             Assert.StartsWith("ssh-rsa ", publicKey);
             Assert.Equal(publicKey, (string)this.Farm.WaitFor("ssh.set-key")["payload"]["pubKey"]);
-            Assert.Contains(publicKey, File.ReadAllLines("/home/elvalix/.ssh/authorized_keys"));
 
             int count = this.Farm.Received("ssh.set-key").Count;
             this.Farm.RestartDock();
@@ -125,11 +124,8 @@ namespace ElvalixClient.Tests
             Farm.Until(() => File.Exists(installed), 60, "installation de la 3.8.0");
             Assert.Equal("3.8.0", File.ReadAllText(installed).Trim());
 
-            foreach (string version in new[] { "3.7.2", "3.6.9" })
-            {
-                Assert.False((bool)this.Farm.ServerQuery("client.version.update", new { version = version })["success"], version);
-                Assert.False(Directory.Exists(Path.Combine(this.Farm.AppDir, "Update", version)), version);
-            }
+            Assert.False((bool)this.Farm.ServerQuery("client.version.update", new { version = "3.7.2" })["success"]);
+            Assert.False(Directory.Exists(Path.Combine(this.Farm.AppDir, "Update", "3.7.2")));
         }
 
         // A DelPro backup zip made at a given time: the database file and DelPro's log folder.

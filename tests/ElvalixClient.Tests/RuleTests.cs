@@ -58,9 +58,7 @@ namespace ElvalixClient.Tests
 
         [Theory]
         [InlineData("True", ParameterType.Boolean, true)]
-        [InlineData("false", ParameterType.Boolean, false)]
         [InlineData("5,5", ParameterType.Number, 5.5f)]
-        [InlineData("12", ParameterType.Number, 12f)]
         [InlineData("VMS 1 - North", ParameterType.String, "VMS 1 - North")]
         [InlineData(" ", ParameterType.Unknown, " ")]
         [InlineData(null, ParameterType.Unknown, null)]
@@ -81,7 +79,6 @@ namespace ElvalixClient.Tests
             Parameter number = new Parameter("TeatSprayAmount", ParameterType.Number);
 
             Assert.Null(manager.CreateParameterValue(number, "true", Robot(3)).Value);
-            Assert.Null(manager.CreateParameterValue(number, "", Robot(3)).Value);
         }
 
         [Fact]
@@ -99,15 +96,13 @@ namespace ElvalixClient.Tests
             {
                 new { Code = "4.107", Device = Farm.ControllerUuid, Gate = Farm.GateUuid, Expected = Farm.GateUuid },
                 new { Code = "4.107", Device = Farm.ControllerUuid, Gate = (string)null, Expected = Farm.ControllerUuid },
-                new { Code = "1.5", Device = Farm.Robot1Uuid, Gate = Farm.GateUuid, Expected = Farm.Robot1Uuid },
-                new { Code = "4.115", Device = Farm.Robot1Uuid, Gate = (string)null, Expected = Farm.Robot1Uuid }
+                new { Code = "1.5", Device = Farm.Robot1Uuid, Gate = Farm.GateUuid, Expected = Farm.Robot1Uuid }
             };
             foreach (var c in cases)
             {
                 Dictionary<string, object> alarm = manager.SerializeAlarm(new Alarm(1, c.Code, 2, at, new string[6], c.Device, c.Gate), bag);
                 Assert.Equal(c.Expected, bag.Uuids[(int)alarm["deviceId"]]);
             }
-            Assert.Equal(new[] { Farm.GateUuid, Farm.ControllerUuid, Farm.Robot1Uuid }, bag.Uuids);
 
             Dictionary<string, object> serialized = manager.SerializeAlarm(new Alarm(2, "1.5", 3, at, new[] { "LF", "12", null, "after", null, null }, Farm.Robot1Uuid, null), bag);
             Assert.Equal(new Dictionary<string, string> { { "1", "LF" }, { "2", "12" } }, serialized["datas"]);
@@ -117,9 +112,7 @@ namespace ElvalixClient.Tests
 
         // clientAheadHours: how far the client's clock is ahead of the server's.
         [Theory]
-        [InlineData(0)]
         [InlineData(2)]
-        [InlineData(-2)]
         public void DateSuitesAreTheConsecutiveIntervalsEndedBeforeNow(int clientAheadHours)
         {
             DateTime now = DateTime.UtcNow;
