@@ -15,6 +15,8 @@ This stand-in:
     (associations, the last alarm time, the performance stamps), and adds the
     SSH key it receives to the sshd stand-in's authorized keys;
   * logs every message it receives as one JSON line;
+  * can end a connection, unanswered, at the first query of an action
+    (--close-on), as a server lost in the middle of a query;
   * on a control port, forwards server queries ({"action", "payload"}) to the
     connected client and writes back the client's response as one line
     (stubs/dock/control is a command line for it).
@@ -375,6 +377,7 @@ class DockServer:
         self.rid_lock = threading.Lock()
         self.next_rid = 0
         self.pending = {}          # rid -> [event, response, connection]
+        self.close_on = list(args.close_on)   # actions whose first query ends the connection, unanswered
         self.log_file = open(args.log, "a", buffering=1, encoding="utf-8") if args.log != "-" else sys.stdout
 
     def log_message(self, message):
@@ -396,6 +399,11 @@ class DockServer:
                 waiting[0].set()
             return
         action = message.get("action")
+        if action in self.close_on:
+            self.close_on.remove(action)
+            log("closing %s at %s, unanswered" % (conn.peer, action))
+            conn.close()
+            return
         try:
             handler = self.handlers.get(action)
             if handler is None:
@@ -523,6 +531,8 @@ def main():
                     help="start fullHistoryStamp (ISO 8601; default 3 days ago, at 00:00 UTC)")
     ap.add_argument("--last-intervals", default='[{"name": "day", "interval": 86400, "offset": 0}]',
                     help="JSON list of {name, interval (s), offset (s)} (default: one 24 h interval 'day')")
+    ap.add_argument("--close-on", action="append", default=[], metavar="ACTION",
+                    help="close the connection, unanswered, at the first query of this action (repeatable)")
     args = ap.parse_args()
 
     server = DockServer(args)

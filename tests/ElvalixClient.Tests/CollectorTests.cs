@@ -12,6 +12,7 @@ namespace ElvalixClient.Tests
         [Fact]
         public void DevicesAreCleanedSentAndSentAgainWhenOneChanges()
         {
+            const string orphanUuid = "6f1c0000-0000-4000-8000-000000000009";
             using (Farm farm = new Farm())
             {
                 farm.AddDevices();
@@ -19,8 +20,9 @@ namespace ElvalixClient.Tests
                 farm.Sql(@"INSERT INTO Device (OID, DeviceGuid, DeviceName, Active, Deleted, ControllerDevice, Computer, IPAddress, ObjectType, Herd) VALUES
                     (6, @p0, 'Feed station', 1, 0, 2, NULL, NULL, 5, 1),
                     (7, @p1, 'VMS 3 (removed)', 1, 1, 2, NULL, '10.0.0.7', 3, 1),
-                    (8, @p2, 'Controller without robot', 1, 0, NULL, 1, '10.0.0.8', 2, 1)",
-                    Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+                    (8, @p2, 'Controller without robot', 1, 0, NULL, 1, '10.0.0.8', 2, 1),
+                    (9, @p3, 'VMS 9 (its controller is the feed station)', 1, 0, 6, NULL, '10.0.0.9', 3, 1)",
+                    Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), orphanUuid);
                 farm.Sql("INSERT INTO AbstractSetting (OID, PropertyName, StoredValue) VALUES (1, 'RobotVersion', '4.5.0.1234'), (2, 'AdditionnalIpAddress', '10.0.0.20')");
                 farm.Sql("INSERT INTO DeviceSetting (OID, Device) VALUES (1, 3), (2, 2)");
                 farm.Associate();
@@ -28,9 +30,9 @@ namespace ElvalixClient.Tests
 
                 JToken payload = farm.WaitFor("equipment.sync")["payload"];
                 JToken[] devices = payload["devices"].ToArray();
-                Assert.Equal(new[] { Farm.ComputerUuid, Farm.ControllerUuid, Farm.Robot1Uuid, Farm.Robot2Uuid, Farm.GateUuid }, devices.Select(d => (string)d["uuid"]));
-                Assert.Equal(new[] { "computer", "controller", "robot", "robot", "gate" }, devices.Select(d => (string)d["category"]));
-                Assert.Equal(new string[] { null, null, Farm.ControllerUuid, Farm.ControllerUuid, Farm.ControllerUuid }, devices.Select(d => (string)d["controllerUuid"]));
+                Assert.Equal(new[] { Farm.ComputerUuid, Farm.ControllerUuid, Farm.Robot1Uuid, Farm.Robot2Uuid, Farm.GateUuid, orphanUuid }, devices.Select(d => (string)d["uuid"]));
+                Assert.Equal(new[] { "computer", "controller", "robot", "robot", "gate", "robot" }, devices.Select(d => (string)d["category"]));
+                Assert.Equal(new string[] { null, null, Farm.ControllerUuid, Farm.ControllerUuid, Farm.ControllerUuid, null }, devices.Select(d => (string)d["controllerUuid"]));
                 Assert.Equal("10.0.0.20", (string)devices[1]["ipAddress"]);
                 Assert.Equal(new object[] { "VMS 1", "127.0.0.1", "4.5.0.1234", true },
                     new object[] { (string)devices[2]["label"], (string)devices[2]["ipAddress"], (string)devices[2]["version"], (bool)devices[2]["active"] });
@@ -157,6 +159,24 @@ namespace ElvalixClient.Tests
                 JToken value = Assert.Single(restarted["values"]);
                 Assert.Equal("MaxMilkingsPerDay", (string)value["name"]);
                 Assert.Equal(5.0, (double)Updated(restarted, "MaxMilkingsPerDay", Farm.Robot2Uuid));
+            }
+        }
+
+        [Fact]
+        public void RobotSettingsLostWithTheConnectionAreSentAgain()
+        {
+            // The server drops the connection at the first settings it receives, without answering.
+            using (Farm farm = new Farm("--close-on", "statement.parameter.collect"))
+            {
+                farm.AddDevices();
+                farm.Sql("INSERT INTO AbstractSetting (OID, PropertyName, StoredValue) VALUES (1, 'StationLabel', 'VMS 1 - North')");
+                farm.Sql("INSERT INTO DeviceSetting (OID, Device) VALUES (1, 3)");
+                farm.Associate();
+                farm.StartService();
+
+                Next(farm, "statement.parameter.collect", 0);
+                Farm.Until(() => farm.Received("statement.parameter.collect").Count > 1, 90, "paramètres renvoyés après la reconnexion");
+                Assert.Equal("VMS 1 - North", (string)Updated(farm.Received("statement.parameter.collect")[1]["payload"], "StationLabel", Farm.Robot1Uuid));
             }
         }
 

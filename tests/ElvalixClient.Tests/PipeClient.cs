@@ -54,12 +54,16 @@ namespace ElvalixClient.Tests
             }) { IsBackground = true }.Start();
         }
 
-        public void Send(string action, Dictionary<string, object> data = null)
+        // flush false: the line waits for the next one, both written at once.
+        public void Send(string action, Dictionary<string, object> data = null, bool flush = true)
         {
             data = data ?? new Dictionary<string, object>();
             data["__action"] = action;
             this.Writer.WriteLine(JsonConvert.SerializeObject(data));
-            this.Writer.Flush();
+            if (flush)
+            {
+                this.Writer.Flush();
+            }
         }
 
         public List<JObject> Received(string action)

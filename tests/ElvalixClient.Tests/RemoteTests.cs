@@ -89,6 +89,9 @@ namespace ElvalixClient.Tests
 
             // The extracted DelPro log folder is removed before the push.
             Assert.False(Directory.Exists(Path.Combine(pushedDir, "Delpro", "Log")), "dossier Delpro/Log poussé");
+
+            // A backup folder on another drive than C:, as rsync's source under Cygwin.
+            Assert.Equal("/cygdrive/d/DelPro/Backup", this.Service.Cygwin.WindowsToUnixPath(@"d:\DelPro\Backup"));
         }
 
         [Fact]
@@ -112,6 +115,20 @@ namespace ElvalixClient.Tests
 
             Assert.True((bool)this.Farm.ServerQuery("vnc.pipe.close", new { device = Farm.Robot1Uuid })["success"]);
             Farm.Until(() => Remote.ReadBanner(port) == null && Remote.TunnelPids(port).Count == 0, 30, "tunnel fermé");
+
+            // Two requests for the other robot while the database holds their password lookups: one tunnel, ended by one close.
+            string database = "sqlserver.py --port " + Farm.DatabasePort;
+            Farm.Run("pkill", "-STOP", "-f", database);
+            JObject[] both = new JObject[2];
+            Thread[] senders = Enumerable.Range(0, 2).Select(i => new Thread(() => both[i] = this.Farm.ServerQuery("vnc.pipe.open", new { device = Farm.Robot2Uuid, port = port + 4 }))).ToArray();
+            Array.ForEach(senders, sender => sender.Start());
+            Thread.Sleep(2000);
+            Farm.Run("pkill", "-CONT", "-f", database);
+            Array.ForEach(senders, sender => sender.Join());
+            Assert.All(both, response => Assert.True((bool)response["success"], response.ToString()));
+            Assert.Single(Remote.TunnelPids(port + 4));
+            Assert.True((bool)this.Farm.ServerQuery("vnc.pipe.close", new { device = Farm.Robot2Uuid })["success"]);
+            Farm.Until(() => Remote.TunnelPids(port + 4).Count == 0, 30, "tunnel fermé");
         }
 
         [Fact]
@@ -157,13 +174,19 @@ namespace ElvalixClient.Tests
                 farm.AddDevices();
                 farm.Associate();
                 int leftOver = Remote.StartDetached("sleep 600");
+                Thread.Sleep(2000);
+                int unrelated = Remote.StartDetached("sleep 601");
                 daldenia.Core.Watchdog watchdog = new daldenia.Core.Watchdog();
                 daldenia.Config.Config config = new daldenia.Config.Config(watchdog, new daldenia.Config.ConfigIO(watchdog, farm.AppDir));
                 config.Load();
-                config.SetProcessIds(new[] { leftOver });
+                config.SetProcessIds(new[] { leftOver, unrelated });
+                // As after a reboot: the pid now belongs to a process started after the last run last wrote conf.txt.
+                File.SetLastWriteTime(Path.Combine(farm.AppDir, "conf.txt"), DateTime.Now.AddSeconds(-1));
 
                 ElvalixService service = farm.StartService();
                 Farm.Until(() => !Remote.Alive(leftOver), 10, "processus laissé tué au démarrage");
+                Assert.True(Remote.Alive(unrelated), "processus étranger tué au démarrage");
+                System.Diagnostics.Process.GetProcessById(unrelated).Kill();
 
                 Remote.WaitKeyShared(service);
                 Assert.True((bool)farm.ServerQuery("vnc.pipe.open", new { device = Farm.Robot2Uuid, port = 15903 })["success"]);

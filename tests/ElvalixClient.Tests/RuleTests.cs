@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using daldenia.Alarm;
 using daldenia.Core;
+using daldenia.Core.Process;
 using daldenia.Core.Time;
 using daldenia.Equipment;
 using daldenia.Parameter;
@@ -59,6 +61,7 @@ namespace ElvalixClient.Tests
         [Theory]
         [InlineData("True", ParameterType.Boolean, true)]
         [InlineData("5,5", ParameterType.Number, 5.5f)]
+        [InlineData("16777217", ParameterType.Number, 16777217d)]
         [InlineData("VMS 1 - North", ParameterType.String, "VMS 1 - North")]
         [InlineData(" ", ParameterType.Unknown, " ")]
         [InlineData(null, ParameterType.Unknown, null)]
@@ -143,6 +146,24 @@ namespace ElvalixClient.Tests
             Assert.Equal(new[] { refAt.AddDays(-1), refAt.AddDays(-2), refAt.AddHours(-1) }, suites.Select(s => s.FromAt));
             Assert.Equal(new[] { refAt, refAt.AddDays(-1), refAt }, suites.Select(s => s.ToAt));
             Assert.Equal(new[] { refAt.AddHours(1), refAt.AddDays(-1).AddHours(1), refAt.AddHours(1) }, suites.Select(s => s.ServerToAt));
+        }
+
+        [Fact]
+        public void RestartedLoopGoesOnInANewThreadThatStopEnds()
+        {
+            List<Thread> threads = new List<Thread>();
+            LoopProcess loop = new LoopProcess(this.Watchdog, () => { lock (threads) threads.Add(Thread.CurrentThread); }, "test.loop", TimeSpan.FromMinutes(10));
+            Func<int, Func<bool>> turns = count => () => { lock (threads) return threads.Count == count; };
+
+            loop.Start();
+            Farm.Until(turns(1), 10, "premier tour");
+            loop.Restart();
+            Farm.Until(turns(2), 10, "tour après le redémarrage");
+            loop.Stop();
+
+            Assert.NotSame(threads[0], threads[1]);
+            Assert.All(threads, thread => Assert.True(thread.Join(5000), "fil encore en vie après l'arrêt"));
+            Assert.Equal(2, threads.Count);
         }
 
         private static Device Robot(int id, string uuid = null, string label = "VMS", string ip = "10.0.0.1", bool active = true)

@@ -21,6 +21,11 @@ namespace ElvalixClient.Tests
                 {
                     ui.Send("initialization");
                     Assert.Equal("2013.1.0", (string)ui.WaitFor("initialization")["database_version"]);
+
+                    // Two requests in one write: both are answered.
+                    ui.Send("initialization", null, false);
+                    ui.Send("initialization");
+                    Farm.Until(() => ui.Received("initialization").Count == 3, 30, "deux réponses de plus");
                 }
                 farm.StopService();
 

@@ -28,7 +28,7 @@ namespace daldenia.Core
             }
 
             ZipInputStream s;
-            FileStream fStream;
+            FileStream fStream = null;
             ZipEntry entry;
             try
             {
@@ -39,6 +39,7 @@ namespace daldenia.Core
             catch (Exception e)
             {
                 Watchdog.LogCritical(e.ToString());
+                fStream?.Close();
                 return false;
             }
 

@@ -185,7 +185,12 @@ namespace daldenia.Dock
             {
                 ServerResponse serverResponse = new ServerResponse(data);
 
-                ClientQuery query = InProgressQueries.Find(_query => _query.Id == queryId);
+                ClientQuery query;
+
+                lock (InProgressQueries)
+                {
+                    query = InProgressQueries.Find(_query => _query.Id == queryId);
+                }
 
                 if (query == null)
                 {
@@ -262,8 +267,7 @@ namespace daldenia.Dock
                 return;
             }
 
-            CurrentQueryId++;
-            query.SetId(CurrentQueryId);
+            query.SetId(System.Threading.Interlocked.Increment(ref CurrentQueryId));
 
             query.AddHeaderData("action", query.Action);
             query.AddHeaderData("type", "query");
@@ -379,6 +383,7 @@ namespace daldenia.Dock
             lock (InProgressQueries)
             {
                 queries = InProgressQueries.ToArray();
+                InProgressQueries.Clear();
             }
 
             foreach (ClientQuery query in queries)
@@ -386,8 +391,6 @@ namespace daldenia.Dock
                 ErrorResponse errorResponse = new ErrorResponse("disconnected");
                 query.ErrorCallback(errorResponse);
             }
-
-            InProgressQueries = new List<ClientQuery>();
 
             DisconnectTask.Success();
         }

@@ -111,7 +111,7 @@ namespace daldenia.Equipment
                 var controller = EquipmentStorage.Get(devices, device.ControllerId.Value);
                 device.SetController(controller);
 
-                if (device.Type == "DeLaval.DDM.Devices.Vms.VmsDevice.MS.MilkingStationDevice")
+                if (controller != null && device.Type == "DeLaval.DDM.Devices.Vms.VmsDevice.MS.MilkingStationDevice")
                 {
                     controller.AddRobot(device);
                 }

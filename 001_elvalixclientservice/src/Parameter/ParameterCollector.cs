@@ -64,6 +64,9 @@ namespace daldenia.Parameter
         {
             this.SyncTask.Start();
 
+            // Les valeurs connues du serveur, rétablies si l'envoi échoue (la comparaison et la suite les modifient)
+            var sentValues = this.ParameterValueStorage.Collection.ConvertAll(value => new ParameterValue(value.Parameter, value.Value, value.Device));
+
             var comparator = new ParameterValueComparator(
                 this.ParameterValueStorage.Collection.ToArray(),
                 collectValues, this.EquipmentStorage.Devices
@@ -109,6 +112,8 @@ namespace daldenia.Parameter
                 },
                 (Dock.Request.ErrorResponse ErrorResponse) =>
                 {
+                    this.ParameterValueStorage.Collection.Clear();
+                    this.ParameterValueStorage.Collection.AddRange(sentValues);
                     this.SyncTask.Abort();
                 }
             );

@@ -147,7 +147,7 @@ namespace daldenia.Parameter
 
                 try
                 {
-                    var numValue = float.Parse(value.ToString().Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
+                    var numValue = double.Parse(value.ToString().Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
 
                     if (numValue > 2147483647)
                     {

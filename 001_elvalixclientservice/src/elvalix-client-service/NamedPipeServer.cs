@@ -18,6 +18,8 @@ namespace daldenia.Pipe
 
 		private Watchdog Watchdog;
 		private NamedPipeServerStream Pipe = null;
+		// Un seul lecteur par connexion : il garde en tampon les lignes déjà reçues
+		private StreamReader Reader = null;
 		private LoopProcess MainLoopProcess;
 
 		public Server(Watchdog watchdog)
@@ -49,6 +51,7 @@ namespace daldenia.Pipe
 			this.Pipe.Close();
 			this.Pipe.Dispose();
 			this.Pipe = null;
+			this.Reader = null;
 		}
 		private void MainLoop()
 		{
@@ -74,9 +77,10 @@ namespace daldenia.Pipe
 			{
 				try
 				{
-					StreamReader reader = new StreamReader(this.Pipe);
+					if (this.Reader == null)
+						this.Reader = new StreamReader(this.Pipe);
 
-					string line = reader.ReadLine();
+					string line = this.Reader.ReadLine();
 					if (string.IsNullOrEmpty(line))
 					{
 						this.Disconnect();

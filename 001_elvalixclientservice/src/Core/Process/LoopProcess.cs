@@ -90,7 +90,7 @@ namespace daldenia.Core.Process
 
         public void Restart()
         {
-            StopThread();
+            Stop(true);
             Start();
         }
 
@@ -99,7 +99,8 @@ namespace daldenia.Core.Process
 
         private void MethodLoopWrapper()
         {
-            while (!ShouldThreadStop)
+            // Un thread remplacé (Restart) ou arrêté (StopThread) n'est plus _Thread : il sort de la boucle
+            while (!ShouldThreadStop && _Thread == Thread.CurrentThread)
             {
                 Watchdog.Wrap(() => Method());
 
@@ -115,7 +116,10 @@ namespace daldenia.Core.Process
                 }
             }
 
-            StopThread();
+            if (_Thread == Thread.CurrentThread)
+            {
+                StopThread();
+            }
         }
 
         private void MethodWrapper()

@@ -20,7 +20,8 @@ namespace daldenia.Core.Process
             int[] configPids = config.ProcessIds;
             if (configPids != null && configPids.Length > 0)
             {
-                KillAll(configPids);
+                // Un processus lancé après la dernière écriture de la config n'est pas l'un des nôtres (pid réattribué)
+                KillAll(configPids, config.WrittenAt());
             }
         }
 
@@ -57,18 +58,18 @@ namespace daldenia.Core.Process
             return new CmdProcess(Watchdog, this, filePath, args, workingDirPath, async);
         }
 
-        public void Kill(int pid)
+        public void Kill(int pid, DateTime? startedBefore = null)
         {
             try
             {
-                System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(pid);
-                if (!process.HasExited)
+                using (System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(pid))
                 {
-                    process.Kill();
-                    process.WaitForExit();
+                    if (!process.HasExited && (startedBefore == null || process.StartTime <= startedBefore))
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
                 }
-                process.Close();
-                process.Dispose();
             }
             catch (Exception e)
             {
@@ -77,11 +78,11 @@ namespace daldenia.Core.Process
             Unregister(pid);
         }
 
-        public void KillAll(int[] pids)
+        public void KillAll(int[] pids, DateTime? startedBefore = null)
         {
             foreach (int i in pids)
             {
-                Kill(i);
+                Kill(i, startedBefore);
             }
         }
 

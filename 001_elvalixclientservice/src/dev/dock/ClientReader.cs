@@ -113,7 +113,8 @@ namespace daldenia.Dock {
                         pendingData.Append(lastBuffer);
                     }
 
-                    foreach (string dataPart in dataParts) {
+                    // La dernière partie (vide ou incomplète) n'est pas un message
+                    foreach (string dataPart in dataParts.Take(dataParts.Length - 1)) {
                         if (!string.IsNullOrEmpty(dataPart)) {
                             Thread onDataThread = new Thread(() => {
                                 OnData(dataPart);

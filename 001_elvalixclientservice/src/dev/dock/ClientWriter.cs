@@ -90,7 +90,12 @@ namespace daldenia.Dock {
         }
 
         public void Write(Dictionary<string, dynamic> data, WriteErrorCallback errorCallback = null) {
-            ClientWriteQuery query = new ClientWriteQuery(this.BuildPayload(data, errorCallback), errorCallback);
+            byte[] payload = this.BuildPayload(data, errorCallback);
+            if (payload == null) {
+                // Encodage impossible : le callback d'erreur a déjà été appelé
+                return;
+            }
+            ClientWriteQuery query = new ClientWriteQuery(payload, errorCallback);
             this.Queue.Enqueue(query);
         }
 

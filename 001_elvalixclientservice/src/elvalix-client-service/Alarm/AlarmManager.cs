@@ -40,7 +40,7 @@ namespace daldenia.Alarm
 
             if(device == null)
             {
-                throw new NotFoundDeviceException(alarm.DeviceUuid);
+                throw new NotFoundDeviceException(foundDeviceUuid);
             }
 
             int deviceId = deviceBag.Add(device.Uuid);

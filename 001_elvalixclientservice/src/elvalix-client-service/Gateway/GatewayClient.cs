@@ -53,6 +53,8 @@ namespace daldenia.Gateway
 		private int Port;
 		private GatewayClientWriter Writer;
 		public Decoder Decoder = Encoding.UTF8.GetDecoder();
+		// les données reçues après la fin du dernier message lu (début du message suivant)
+		private string PendingData = "";
 		private bool Connected;
 		private bool Associated;
 		private bool Handshaked;
@@ -123,8 +125,7 @@ namespace daldenia.Gateway
 
 		public void SendQuery(GatewayQuery query)
 		{
-			CurrentQueryId++;
-			query.SetId(CurrentQueryId);
+			query.SetId(Interlocked.Increment(ref CurrentQueryId));
 			Queries.Enqueue(query);
 		}
 
@@ -306,16 +307,16 @@ namespace daldenia.Gateway
 			{
 				// on initie la connexion
 				TcpClient client = new TcpClient(Host, Port);
+				TcpClient = client;
 				NetworkStream clientStream = client.GetStream();
 				SslStream sslStream = new SslStream(clientStream, false, new RemoteCertificateValidationCallback(ValidateCertificateCallback));
+				Stream = sslStream;
 				var handle = sslStream.BeginAuthenticateAsClient(Host, null, null);
 				if (!handle.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(1), true))
 				{
 					throw new Exception("Connect timeout");
 				}
 
-				TcpClient = client;
-				Stream = sslStream;
 				Writer.Connect(sslStream);
 				// on défini le delais d'attente en lecture
 				Stream.ReadTimeout = (int)TimeSpan.FromMinutes(20).TotalMilliseconds;
@@ -353,6 +354,7 @@ namespace daldenia.Gateway
 			// process
 			Connected = false;
 			ConnectInProgress = false;
+			PendingData = "";
 			Writer.Disconnect();
 			// hello
 			Handshaked = false;
@@ -377,13 +379,18 @@ namespace daldenia.Gateway
 				TcpClient.Close();
 				TcpClient = null;
 			}
-			foreach (GatewayQuery query in InProgressQueries.ToArray())
+			GatewayQuery[] queries;
+			lock (InProgressQueries)
+			{
+				queries = InProgressQueries.ToArray();
+				InProgressQueries.Clear();
+			}
+			foreach (GatewayQuery query in queries)
 			{
 				// on evoi une erreur par défaut
 				ErrorResponse error = new ErrorResponse("disconnected");
 				query.ErrorCallback(error);
 			}
-			InProgressQueries = new List<GatewayQuery>();
 			DisconnectInProgress = false;
 			Watchdog.LogDebug("Déconnecté");
 		}
@@ -396,9 +403,19 @@ namespace daldenia.Gateway
 			// pour assurer un bon recup des datas
 			// il se peut que la passerelle coupe la connexion durant
 			// l'envoi des données (ralenti/timeout)
-			StringBuilder messageData = new StringBuilder();
+			StringBuilder messageData = new StringBuilder(PendingData);
+			PendingData = "";
 			do
 			{
+				// on vérifie si dans les données que l'on a en mémoire
+				// contient le signe de fin de message
+				int EODIndex = messageData.ToString().IndexOf("##EOD##");
+				if (EODIndex != -1)
+				{
+					PendingData = messageData.ToString().Substring(EODIndex + "##EOD##".Length);
+					return messageData.ToString().Substring(0, EODIndex);
+				}
+
 				// début de la lecture sur le flux 
 				try
 				{
@@ -429,14 +446,6 @@ namespace daldenia.Gateway
 				Decoder.GetChars(buffer, 0, bytes, chars, 0);
 				// on ajoute les caractères au buffer principal
 				messageData.Append(chars);
-
-				// on vérifie si dans les données que l'on a en mémoire
-				// contient le signe de fin de message
-				int EODIndex = messageData.ToString().IndexOf("##EOD##");
-				if (EODIndex != -1)
-				{
-					return messageData.ToString().Substring(0, EODIndex);
-				}
 			}
 			while (bytes != 0);
 			if (disconnected)
@@ -494,7 +503,13 @@ namespace daldenia.Gateway
 				// on recupère les données qui permettront d'appeler les callbacks
 				Response response = new Response(recvAt, decodedData);
 				// on cherche les données si elles correspondent à une requête en cours
-				GatewayQuery query = InProgressQueries.Find(_query => _query.Id == queryId);
+				GatewayQuery query;
+				lock (InProgressQueries)
+				{
+					query = InProgressQueries.Find(_query => _query.Id == queryId);
+					// on supprime la requête de la liste
+					InProgressQueries.Remove(query);
+				}
 
 				if (query == null)
 					// on aurait pu logger le fait qu'il est en retard mais ça n'a pas de sens de le faire ici.
@@ -502,8 +517,6 @@ namespace daldenia.Gateway
 
 				// on invoke le callback de la réponse
 				Action<Response> callback = query.ResponseCallback;
-				// on supprime la requête de la liste
-				InProgressQueries.Remove(query);
 				// appel du callback de la réponse dans un nouveau thread au cas ou
 				Thread thread = new Thread((() => Watchdog.Wrap(() => { callback(response); })));
 				thread.Start();
@@ -542,7 +555,8 @@ namespace daldenia.Gateway
 			query.AddHeaderData("version", "3.3.4");
 			query.AddHeaderData("action", query.Action);
 			query.AddHeaderData("time", DateTime.Now);
-			InProgressQueries.Add(query);
+			lock (InProgressQueries)
+				InProgressQueries.Add(query);
 			// on écrit :)
 			WriteQuery(query);
 		}
@@ -559,7 +573,10 @@ namespace daldenia.Gateway
 			bool reset = false;
 			DateTime now = DateTime.Now;
 			TimeSpan timeout = TimeSpan.FromMinutes(1);
-			foreach (GatewayQuery query in InProgressQueries.ToArray())
+			GatewayQuery[] queries;
+			lock (InProgressQueries)
+				queries = InProgressQueries.ToArray();
+			foreach (GatewayQuery query in queries)
 			{
 				if (query == null)
 					continue;

@@ -206,7 +206,8 @@ namespace daldenia.Gateway
 		public void ErrorCallback(Exception e)
 		{
 			Success = false;
-			Watchdog.LogError(e);
+			// Watchdog est libéré une fois la réponse écrite
+			Watchdog?.LogError(e);
 			Process();
 		}
 	}

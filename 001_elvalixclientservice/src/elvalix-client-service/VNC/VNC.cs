@@ -50,10 +50,18 @@ namespace daldenia.VNC
 
                 lock (this.Fluxes)
                 {
-                    this.Fluxes[deviceUuid] = flux;
+                    // Une demande pour le même équipement a pu ouvrir son tunnel pendant la lecture du mot de passe
+                    if (this.Fluxes.ContainsKey(deviceUuid) && this.Fluxes[deviceUuid].Pipe.IsOpen)
+                    {
+                        flux = this.Fluxes[deviceUuid];
+                    }
+                    else
+                    {
+                        this.Fluxes[deviceUuid] = flux;
+                        flux.Pipe.Open();
+                    }
                 }
 
-                flux.Pipe.Open();
                 if (!flux.Pipe.IsOpen)
                 {
                     errorCallback(new Exception("Le tunnel vers l'équipement " + deviceUuid + " n'a pas pu être ouvert"));

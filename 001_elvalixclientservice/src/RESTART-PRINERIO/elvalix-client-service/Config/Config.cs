@@ -156,6 +156,11 @@ namespace daldenia.Config
             return true;
         }
 
+        public DateTime WrittenAt()
+        {
+            return this.IO.WrittenAt();
+        }
+
         public void Dump()
         {
             if ( !this.CanWrite )

@@ -36,6 +36,11 @@ namespace daldenia.Config
             return LoadCurrentConfig();
         }
 
+        public DateTime WrittenAt()
+        {
+            return File.GetLastWriteTime(CURRENT_FILE_PATH);
+        }
+
         public void Set(Dictionary<string, Object> config)
         {
             var content = EncodeConfig(config);
@@ -99,7 +104,7 @@ namespace daldenia.Config
 
         private Dictionary<string, Object> LoadBackupConfig()
         {
-            return GetDecodedContent(CURRENT_FILE_PATH);
+            return GetDecodedContent(BACKUP_FILE_PATH);
         }
 
         private bool ExistBackupConfig()

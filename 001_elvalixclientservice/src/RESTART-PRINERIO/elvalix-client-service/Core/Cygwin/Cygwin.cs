@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using daldenia.Core.Process;
 
 namespace daldenia.Core.Cygwin
@@ -103,7 +104,8 @@ namespace daldenia.Core.Cygwin
 
         public string WindowsToUnixPath( string windowsPath )
         {
-            return windowsPath.Replace( "C:", "/cygdrive/c" ).Replace( "\\", "/" );
+            // X:\... -> /cygdrive/x/...
+            return Regex.Replace( windowsPath, "^([A-Za-z]):", match => "/cygdrive/" + match.Groups[1].Value.ToLower() ).Replace( "\\", "/" );
         }
     }
 }

@@ -75,7 +75,7 @@ namespace daldenia.Core.Cygwin
             tokens.Add( " user elvalix" );
             tokens.Add( " port " + Ssh.PORT );
             tokens.Add( " identityFile \"" + this.ELVALIX_PRIVATE_KEY_PATH + "\"" );
-            tokens.Add( " StrictHostKeyChecking no" );
+            tokens.Add( " StrictHostKeyChecking accept-new" );
 
             var config = String.Join( "\n", tokens.ToArray() );
 
@@ -147,7 +147,7 @@ namespace daldenia.Core.Cygwin
 
         public string GetSshArgs( bool escape)
         {
-            return $"-p {Ssh.PORT} -i {(escape ? "\\" : "")}\"{this.ELVALIX_PRIVATE_KEY_PATH}{(escape ? "\\" : "")}\" -C -o StrictHostKeyChecking=no";
+            return $"-p {Ssh.PORT} -i {(escape ? "\\" : "")}\"{this.ELVALIX_PRIVATE_KEY_PATH}{(escape ? "\\" : "")}\" -C -o StrictHostKeyChecking=accept-new";
         }
 
         private CmdProcess GetRemotePipeProcess( int remoteInPort, int outPort, string outHost = "127.0.0.1" )

@@ -114,7 +114,15 @@ namespace daldenia.Gateway.Client
 
         public override void Write(Dictionary<string, object> data, WriteErrorCallback errorCallback = null)
         {
-            var query = new ClientWriteQuery(BuildPayload(data, errorCallback), errorCallback);
+            byte[] payload = BuildPayload(data, errorCallback);
+
+            // encodage impossible : le callback d'erreur a déjà été appelé
+            if (payload == null)
+            {
+                return;
+            }
+
+            var query = new ClientWriteQuery(payload, errorCallback);
             Queue.Enqueue(query);
         }
 

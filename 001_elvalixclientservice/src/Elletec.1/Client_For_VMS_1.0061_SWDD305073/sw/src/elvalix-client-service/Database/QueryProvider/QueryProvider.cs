@@ -36,7 +36,8 @@ namespace daldenia.Database.QueryProvider
 
         private string GetDeviceSqlParams(Device[] devices)
         {
-            return GetSqlParams("device", devices);
+            // Sans équipement, IN () n'est pas du SQL valide : IN (NULL) ne trouve rien
+            return devices.Length == 0 ? "NULL" : GetSqlParams("device", devices);
         }
 
         private void AddDeviceParams(SqlCommand cmd, Device[] devices)
@@ -618,7 +619,7 @@ namespace daldenia.Database.QueryProvider
                 PerformanceMeasure.Mdi.SelectClause("CASE WHEN VoluntarySessionMilkYield.Mdi = 0 THEN NULL ELSE VoluntarySessionMilkYield.Mdi END"),
                 PerformanceMeasure.MdiOutCount.SelectClause("CASE WHEN VoluntarySessionMilkYield.Mdi > 1.7 THEN 1 ELSE 0 END"),
                 PerformanceMeasure.MisfireCount.SelectClause("CASE WHEN VoluntarySessionMilkYield.Incomplete = 0 THEN 0 ELSE 1 END"),
-                PerformanceMeasure.AdjustedMisfireCount.SelectClause("CASE WHEN VoluntarySessionMilkYield.Incomplete = 0 THEN 0 ELSE (CASE WHEN (SessionMilkYield.TotalYield/SessionMilkYield.ExpectedYield) >= @adjustedMisfireExpectedYieldRatio THEN 0 ELSE 1 END) END"),
+                PerformanceMeasure.AdjustedMisfireCount.SelectClause("CASE WHEN VoluntarySessionMilkYield.Incomplete = 0 THEN 0 ELSE (CASE WHEN (SessionMilkYield.TotalYield/NULLIF(SessionMilkYield.ExpectedYield, 0)) >= @adjustedMisfireExpectedYieldRatio THEN 0 ELSE 1 END) END"),
                 PerformanceMeasure.KickoffCount.SelectClause("CASE WHEN VoluntarySessionMilkYield.Kickoff = 0 THEN 0 ELSE 1 END"),
                 PerformanceMeasure.CowCount.SelectClause("DISTINCT SessionMilkYield.BasicAnimal")
             };
