@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -138,6 +139,9 @@ namespace ElvalixClient.Tests
                 ui.Until(() => ui.Find("DockClientStatusLabel").Text == "Déconnecté", "serveur déconnecté");
                 farm.StopDatabase();
                 ui.Until(() => ui.Find("DatabaseLabel").Text == "Non prête (version 2013.1.0)", "base de données perdue");
+
+                farm.StopService();
+                Farm.Until(() => ui.PipeThread() == null, 30, "fil du pipe de l'interface terminé");
             }
         }
 
@@ -250,6 +254,14 @@ namespace ElvalixClient.Tests
             public void Until(Func<bool> condition, string what)
             {
                 Farm.Until(() => this.On(condition), 60, what);
+            }
+
+            // The UI's pipe client thread (Pipe.Client.MainThread): null once its loop has ended.
+            public object PipeThread()
+            {
+                BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                object client = typeof(ElvalixUi).GetField("Client", flags).GetValue(this.App);
+                return client.GetType().GetField("MainThread", flags).GetValue(client);
             }
 
             // The first-use form of this UI, not one of an earlier test. On the UI thread.

@@ -16,7 +16,7 @@ namespace alvobex.Pipe
         private readonly ElvalixUi Ui;
         private NamedPipeClientStream Pipe;
         private StreamReader Reader;
-        private bool Running;
+        private volatile bool Running;
         private Thread MainThread;
         private bool DisconnectInProgress = false;
 
@@ -138,7 +138,6 @@ namespace alvobex.Pipe
                 }
             }
 
-            Thread.CurrentThread.Join();
             if (MainThread != null)
             {
                 MainThread.Interrupt();
