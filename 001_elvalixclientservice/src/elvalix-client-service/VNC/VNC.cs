@@ -31,9 +31,10 @@ namespace daldenia.VNC
         {
             lock (this.Fluxes)
             {
-                if (this.Fluxes.ContainsKey(deviceUuid) && this.Fluxes[deviceUuid].Pipe.IsOpen)
+                VncFlux running = this.RunningFlux(deviceUuid);
+                if (running != null)
                 {
-                    throw new AlreadyRunningException(this.Fluxes[deviceUuid]);
+                    throw new AlreadyRunningException(running);
                 }
             }
 
@@ -51,9 +52,10 @@ namespace daldenia.VNC
                 lock (this.Fluxes)
                 {
                     // Une demande pour le même équipement a pu ouvrir son tunnel pendant la lecture du mot de passe
-                    if (this.Fluxes.ContainsKey(deviceUuid) && this.Fluxes[deviceUuid].Pipe.IsOpen)
+                    VncFlux running = this.RunningFlux(deviceUuid);
+                    if (running != null)
                     {
-                        flux = this.Fluxes[deviceUuid];
+                        flux = running;
                     }
                     else
                     {
@@ -74,6 +76,13 @@ namespace daldenia.VNC
             {
                 errorCallback(exception);
             });
+        }
+
+        // Le flux ouvert de l'équipement, null sinon ; sous le verrou de Fluxes
+        private VncFlux RunningFlux(string deviceUuid)
+        {
+            VncFlux flux;
+            return this.Fluxes.TryGetValue(deviceUuid, out flux) && flux.Pipe.IsOpen ? flux : null;
         }
 
         public void CloseFlux(string deviceUuid)
