@@ -42,7 +42,8 @@ namespace ElvalixClient.Tests
                     Assert.Equal(config.TokenId, (string)authentication["payload"]["tokenId"]);
                     Assert.Equal(config.TokenSecret, (string)authentication["payload"]["tokenSecret"]);
                     ui.WaitFor("sync_dock_client", m => (string)m["dock_client_status"] == "authenticated");
-                    Assert.True(service.DockClient.Authenticated);
+                    // The interface hears of the status before the client's flag is set.
+                    Farm.Until(() => service.DockClient.Authenticated, 30, "client authentifié");
                 }
             }
         }
