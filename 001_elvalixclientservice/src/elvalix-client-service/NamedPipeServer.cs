@@ -58,6 +58,7 @@ namespace daldenia.Pipe
 			if (this.Pipe == null)
 			{
 				this.Pipe = new NamedPipeServerStream(Server.PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+				this.Reader = new StreamReader(this.Pipe);
 				try
 				{
 					this.Pipe.WaitForConnection();
@@ -77,9 +78,6 @@ namespace daldenia.Pipe
 			{
 				try
 				{
-					if (this.Reader == null)
-						this.Reader = new StreamReader(this.Pipe);
-
 					string line = this.Reader.ReadLine();
 					if (string.IsNullOrEmpty(line))
 					{
