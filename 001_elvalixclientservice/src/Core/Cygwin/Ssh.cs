@@ -48,16 +48,16 @@ namespace daldenia.Core.Cygwin
             this.Cygwin = cygwin;
             this.DockClient = dockClient;
 
-            this.DIR_PATH = this.Cygwin.HOME_DIR_PATH + ".ssh/";
+            this.DIR_PATH = this.Cygwin.HOME_DIR_PATH + SSH_DIR_NAME + "/";
             this.WINDOWS_DIR_PATH = Path.Combine( this.Cygwin.WINDOWS_HOME_DIR_PATH, SSH_DIR_NAME );
 
-            this.ELVALIX_PRIVATE_KEY_PATH = this.DIR_PATH + "elvalix-server";
-            this.ELVALIX_PUBLIC_KEY_PATH = this.ELVALIX_PRIVATE_KEY_PATH + ".pub";
+            this.ELVALIX_PRIVATE_KEY_PATH = this.DIR_PATH + ELVALIX_KEY_FILE_NAME;
+            this.ELVALIX_PUBLIC_KEY_PATH = this.ELVALIX_PRIVATE_KEY_PATH + "." + PUBLIC_KEY_EXT;
 
             this.WINDOWS_ELVALIX_PUBLIC_KEY_PATH = this.Cygwin.UnixToWindowsPath( this.ELVALIX_PUBLIC_KEY_PATH );
 
             this.WINDOWS_CONFIG_PATH = Path.Combine( this.Cygwin.WINDOWS_TMP_DIR_PATH, CONFIG_NAME );
-            this.CONFIG_PATH = "/tmp/ssh-config";
+            this.CONFIG_PATH = "/" + Cygwin.TMP_DIR_NAME + "/" + CONFIG_NAME;
 
             this.HOST = host;
 
@@ -70,9 +70,9 @@ namespace daldenia.Core.Cygwin
         {
             var tokens = new List<string>();
 
-            tokens.Add( "host elvalix-server" );
+            tokens.Add( "host " + Ssh.HOST_ALIAS );
             tokens.Add( " hostname " + this.HOST );
-            tokens.Add( " user elvalix" );
+            tokens.Add( " user " + Ssh.USER );
             tokens.Add( " port " + Ssh.PORT );
             tokens.Add( " identityFile \"" + this.ELVALIX_PRIVATE_KEY_PATH + "\"" );
             tokens.Add( " StrictHostKeyChecking accept-new" );
