@@ -20,7 +20,7 @@ namespace daldenia.Dock
         public ClientStat Stat { get; private set; }
         public bool Connected { get; private set;  }
         public bool Authenticated { get; private set; }
-        public string Status = "disconnected";
+        public string Status = ClientStatus.Disconnected;
 
         private TimeSpan QueryTimeout = TimeSpan.FromMinutes(2);
 
@@ -132,12 +132,12 @@ namespace daldenia.Dock
 
             Watchdog.WrapEvent(OnStatusChange, this, new StatusChangeEventArgs(status));
 
-            if (status == "connected")
+            if (status == ClientStatus.Connected)
             {
                 Connected = true;
                 return;
             }
-            else if (status == "authenticated")
+            else if (status == ClientStatus.Authenticated)
             {
                 Authenticated = true;
                 return;
@@ -146,7 +146,7 @@ namespace daldenia.Dock
             Connected = false;
             Authenticated = false;
 
-            if (status == "disconnected")
+            if (status == ClientStatus.Disconnected)
             {
                 Watchdog.WrapEvent(OnDisconnect, this, new DisconnectEventArgs());
             }
@@ -221,7 +221,7 @@ namespace daldenia.Dock
 
             Watchdog.LogInfo("Connecté");
 
-            SetStatus("connected");
+            SetStatus(ClientStatus.Connected);
         }
 
 
@@ -230,7 +230,7 @@ namespace daldenia.Dock
             string token = response.Get("token").ToString();
             Writer.SetToken(token);
 
-            SetStatus("authenticated");
+            SetStatus(ClientStatus.Authenticated);
 
             Watchdog.WrapEvent(OnAuthentication, this, new AuthenticationEventArgs(response));
         }
@@ -252,7 +252,7 @@ namespace daldenia.Dock
             {
                 Watchdog.LogInfo("Déconnecté lors de la requête");
 
-                ErrorResponse response = new ErrorResponse("disconnected");
+                ErrorResponse response = new ErrorResponse(ResponseError.Disconnected);
                 query.ErrorCallback(response);
 
                 return;
@@ -261,7 +261,7 @@ namespace daldenia.Dock
             {
                 Watchdog.LogInfo("Association non effectué lors de la requête");
 
-                ErrorResponse response = new ErrorResponse("handshakeRequired");
+                ErrorResponse response = new ErrorResponse(ResponseError.AuthenticationRequired);
                 query.ErrorCallback(response);
 
                 return;
@@ -345,7 +345,7 @@ namespace daldenia.Dock
                     pingTimeout++;
                 }
 
-                ErrorResponse response = new ErrorResponse("timeout");
+                ErrorResponse response = new ErrorResponse(ResponseError.Timeout);
                 query.ErrorCallback(response);
             }
 
@@ -376,7 +376,7 @@ namespace daldenia.Dock
 
             Stat.Reset();
 
-            SetStatus("disconnected");
+            SetStatus(ClientStatus.Disconnected);
 
             ClientQuery[] queries;
 
@@ -388,7 +388,7 @@ namespace daldenia.Dock
 
             foreach (ClientQuery query in queries)
             {
-                ErrorResponse errorResponse = new ErrorResponse("disconnected");
+                ErrorResponse errorResponse = new ErrorResponse(ResponseError.Disconnected);
                 query.ErrorCallback(errorResponse);
             }
 

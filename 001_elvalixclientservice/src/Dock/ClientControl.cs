@@ -66,7 +66,7 @@ namespace daldenia.Dock
 			}, errorResponse =>
 			{
 				string error;
-				if (errorResponse.Reason == "disconnected")
+				if (errorResponse.Reason == ResponseError.Disconnected)
 					error = "clientDisconnected";
 				else if (errorResponse.Reason == "unexpectedDisconnect")
 					error = "unexpectedDisconnect";

@@ -19,7 +19,7 @@ namespace daldenia.Dock {
         private System.Text.Decoder UTF8Decoder = Encoding.UTF8.GetDecoder();
         private TimeSpan ReadTimeout = TimeSpan.FromMinutes(30);
         private Regex MatchRecvDataRegex = new Regex(@"(\d+)(.+)");
-        string[] EOD = new string[] { "##EOD##" };
+        string[] EOD = new string[] { Client.EOD };
         private TimeSpan WaitAliveReadTime = TimeSpan.FromSeconds(15);
 
         public ClientReader(Watchdog watchdog, Client client) {

@@ -81,7 +81,7 @@ namespace daldenia.Dock {
             try {
                 string json = JsonConvert.SerializeObject(data, new UTCDateTimeConverter());
                 int payloadLength = json.Length;
-                return Encoding.UTF8.GetBytes($"{payloadLength}{json}##EOD##");
+                return Encoding.UTF8.GetBytes($"{payloadLength}{json}{Client.EOD}");
             } catch (Exception e) {
                 this.Watchdog.LogCritical($"Problème d'encodage JSON(datas {data}, error: {e})");
                 CallErrorCallback(ResponseError.EncodeFailed, errorCallback);
