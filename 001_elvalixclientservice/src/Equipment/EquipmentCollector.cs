@@ -234,7 +234,7 @@ namespace daldenia.Equipment
             {
                 serializedDevices.Add(device.SerializeAsDevice(this.Debug));
 
-                if (device.Category == "controller")
+                if (device.Category == Device.CATEGORY_CONTROLLER)
                 {
                     serializedInstallations.Add(device.SerializeAsInstallation(this.Debug));
                 }

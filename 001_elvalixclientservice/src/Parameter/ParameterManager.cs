@@ -149,7 +149,7 @@ namespace daldenia.Parameter
                 {
                     var numValue = double.Parse(value.ToString().Replace(',', '.'), CultureInfo.InvariantCulture.NumberFormat);
 
-                    if (numValue > 2147483647)
+                    if (numValue > int.MaxValue)
                     {
                         return numValue.ToString();
                     }

@@ -268,7 +268,7 @@ namespace daldenia.Database.QueryProvider
                 var minor = 0;
                 var at = new DateTime();
                 var supportingData = new List<string>();
-                var minDataCount = 6;
+                var minDataCount = AlarmManager.NUMBER_OF_DATAS;
                 var minDataIndex = 5;
                 var maxDataIndex = minDataIndex + minDataCount;
                 string deviceUuid;
