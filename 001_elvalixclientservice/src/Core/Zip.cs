@@ -27,19 +27,19 @@ namespace daldenia.Core
                 basePath += Path.DirectorySeparatorChar;
             }
 
-            ZipInputStream s;
-            FileStream fStream = null;
+            ZipInputStream zipStream;
+            FileStream fileStream = null;
             ZipEntry entry;
             try
             {
-                fStream = File.OpenRead(zipPath);
-                s = new ZipInputStream(fStream);
-                entry = s.GetNextEntry();
+                fileStream = File.OpenRead(zipPath);
+                zipStream = new ZipInputStream(fileStream);
+                entry = zipStream.GetNextEntry();
             }
             catch (Exception e)
             {
                 Watchdog.LogCritical(e.ToString());
-                fStream?.Close();
+                fileStream?.Close();
                 return false;
             }
 
@@ -51,37 +51,37 @@ namespace daldenia.Core
                 if (!path.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                 {
                     Watchdog.LogError("L'entrée " + filename + " sort du dossier de destination, ignorée");
-                    entry = s.GetNextEntry();
+                    entry = zipStream.GetNextEntry();
                     continue;
                 }
 
-                string path2 = Path.GetDirectoryName(path);
+                string entryDirPath = Path.GetDirectoryName(path);
 
-                if (!Directory.Exists(path2))
+                if (!Directory.Exists(entryDirPath))
                 {
-                    Directory.CreateDirectory(path2);
+                    Directory.CreateDirectory(entryDirPath);
                 }
 
                 if (entry.IsDirectory)
                 {
-                    entry = s.GetNextEntry();
+                    entry = zipStream.GetNextEntry();
                     continue;
                 }
 
                 byte[] dataBuffer = new byte[4096];
 
-                using (FileStream fStream2 = File.Create(path))
+                using (FileStream entryFileStream = File.Create(path))
                 {
-                    StreamUtils.Copy(s, fStream2, dataBuffer);
-                    entry = s.GetNextEntry();
+                    StreamUtils.Copy(zipStream, entryFileStream, dataBuffer);
+                    entry = zipStream.GetNextEntry();
                 }
             }
 
-            s.Dispose();
-            s.Close();
+            zipStream.Dispose();
+            zipStream.Close();
 
-            fStream.Dispose();
-            fStream.Close();
+            fileStream.Dispose();
+            fileStream.Close();
 
             return true;
         }

@@ -135,10 +135,10 @@ namespace daldenia.Equipment
                 {
                     list.Add(device);
 
-                    var aLPROWEDevice = Array.Find(devices, _device => _device.Type == "DeLaval.DDM.Devices.Module.ALPRO.ALPROWEDevice");
-                    if (aLPROWEDevice != null)
+                    var alproDevice = Array.Find(devices, _device => _device.Type == "DeLaval.DDM.Devices.Module.ALPRO.ALPROWEDevice");
+                    if (alproDevice != null)
                     {
-                        device.SetIpAddress(aLPROWEDevice.IpAddress);
+                        device.SetIpAddress(alproDevice.IpAddress);
                     }
                 }
                 else

@@ -110,7 +110,7 @@ namespace daldenia.Parameter
                     this.Manager.DumpToConfig();
                     this.SyncTask.Success();
                 },
-                (Dock.Request.ErrorResponse ErrorResponse) =>
+                (Dock.Request.ErrorResponse error) =>
                 {
                     this.ParameterValueStorage.Collection.Clear();
                     this.ParameterValueStorage.Collection.AddRange(sentValues);

@@ -315,15 +315,15 @@ namespace daldenia.Performance
             }, errorCallback);
         }
 
-        private void ProcessChunkOrHistoryDateSuites(DateSuite[] dateSuite, bool isChunk, Action successCallback, Action<Exception> errorCallback)
+        private void ProcessChunkOrHistoryDateSuites(DateSuite[] dateSuites, bool isChunk, Action successCallback, Action<Exception> errorCallback)
         {
-            StreamQueue<DateSuite> queue = new StreamQueue<DateSuite>(dateSuite, 20);
+            StreamQueue<DateSuite> queue = new StreamQueue<DateSuite>(dateSuites, 20);
             ProcessChunkOrHistoryQueue(queue, isChunk, successCallback, errorCallback);
         }
 
-        private void ProcessLastDateSuites(DateSuite[] dateSuite, DateTime serverRefAt, Action successCallback, Action<Exception> errorCallback)
+        private void ProcessLastDateSuites(DateSuite[] dateSuites, DateTime serverRefAt, Action successCallback, Action<Exception> errorCallback)
         {
-            StreamQueue<DateSuite> queue = new StreamQueue<DateSuite>(dateSuite, 20);
+            StreamQueue<DateSuite> queue = new StreamQueue<DateSuite>(dateSuites, 20);
             ProcessLastQueue(queue, serverRefAt, successCallback, errorCallback);
         }
 

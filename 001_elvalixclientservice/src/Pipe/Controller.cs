@@ -57,9 +57,9 @@ namespace daldenia.Pipe
 
                     break;
                 case "set_backup_settings":
-                    string dir_path = (string)args.Get("backup_dir_path");
+                    string dirPath = (string)args.Get("backup_dir_path");
                     
-                    DatabaseBackuper.SetSettings(dir_path);
+                    DatabaseBackuper.SetSettings(dirPath);
                     break;
             }
         }

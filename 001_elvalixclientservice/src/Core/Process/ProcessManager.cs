@@ -80,9 +80,9 @@ namespace daldenia.Core.Process
 
         public void KillAll(int[] pids, DateTime? startedBefore = null)
         {
-            foreach (int i in pids)
+            foreach (int pid in pids)
             {
-                Kill(i, startedBefore);
+                Kill(pid, startedBefore);
             }
         }
 
