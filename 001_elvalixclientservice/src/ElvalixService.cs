@@ -38,24 +38,23 @@ namespace daldenia
 
 		protected override void OnStart(string[] args)
 		{
-			ElvalixServiceBuilder elvalixServiceBuilder = new ElvalixServiceBuilder(this.AppDir, this.IsDebug);
-			elvalixServiceBuilder.Build(this);
+			new ElvalixServiceBuilder(this.AppDir, this.IsDebug).Build(this);
 		}
 
 		protected override void OnStop()
 		{
-			this.Watchdog.Wrap(new daldenia.Core.Watchdog.WrapMethod(delegate()
+			this.Watchdog.Wrap(delegate
 			{
 				this.StopServices();
-			}), null);
+			}, null);
 		}
 
 		protected override void OnShutdown()
 		{
-			this.Watchdog.Wrap(new daldenia.Core.Watchdog.WrapMethod(delegate()
+			this.Watchdog.Wrap(delegate
 			{
 				this.StopServices();
-			}), null);
+			}, null);
 		}
 
 		protected void StopServices()

@@ -122,14 +122,12 @@ namespace daldenia.Config
 
             if (config.ContainsKey( KEY_BACKUP_LAST_DATABASE_AT ) )
             {
-                DateTime? at = (DateTime?) config[KEY_BACKUP_LAST_DATABASE_AT];
-                this.LastDatabaseBackupAt = at;
+                this.LastDatabaseBackupAt = (DateTime?) config[KEY_BACKUP_LAST_DATABASE_AT];
             }
 
             if ( config.ContainsKey( KEY_BACKUP_LAST_SYNC_DATABASE_AT ) )
             {
-                DateTime? at = (DateTime?) config[KEY_BACKUP_LAST_SYNC_DATABASE_AT];
-                this.LastSyncDatabaseBackupAt = at;
+                this.LastSyncDatabaseBackupAt = (DateTime?) config[KEY_BACKUP_LAST_SYNC_DATABASE_AT];
             }
 
             if ( config.ContainsKey( KEY_BACKUP_WATCH_DIR_PATH ) )
@@ -144,12 +142,11 @@ namespace daldenia.Config
 
             if ( config.ContainsKey( KEY_PROCESS_IDS ) )
             {
-                var intsJson = (JArray) config[KEY_PROCESS_IDS];
+                var processIdsJson = (JArray) config[KEY_PROCESS_IDS];
 
-                if ( intsJson != null && intsJson.Count > 0 )
+                if ( processIdsJson != null && processIdsJson.Count > 0 )
                 {
-                    var ints = intsJson.ToObject<int[]>();
-                    this.ProcessIds = ints;
+                    this.ProcessIds = processIdsJson.ToObject<int[]>();
                 }
             }
 

@@ -53,7 +53,7 @@ namespace daldenia.Dock
 
             DisconnectTask = new Task(Watchdog);
 
-            CheckProcess = new LoopProcess(Watchdog, new LoopProcess.ProcessMethod(CheckInProgressQueriesLoop), "dock.client.in-progress-query.check", CheckInProgressQueriesInterval);
+            CheckProcess = new LoopProcess(Watchdog, CheckInProgressQueriesLoop, "dock.client.in-progress-query.check", CheckInProgressQueriesInterval);
 
             Connector = new ClientConnector(Watchdog, database, this, host, port, debug);
             Reader = new ClientReader(Watchdog, this);

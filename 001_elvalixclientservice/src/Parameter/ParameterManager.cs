@@ -167,8 +167,7 @@ namespace daldenia.Parameter
 
         public ParameterValue CreateParameterValue(Parameter parameter, object value, Device device)
         {
-            object serializedValues = this.FormatValue(parameter, value);
-            return new ParameterValue(parameter, serializedValues, device);
+            return new ParameterValue(parameter, this.FormatValue(parameter, value), device);
         }
 
         public void CreateAndAssociateParameterValue(Parameter parameter, object value, Device device)

@@ -15,7 +15,6 @@ namespace daldenia.Parameter
 
         private SerializedParameterValue Get(Parameter parameter)
         {
-            var parameterName = parameter.Name;
             var item = this.Collection.Find(_data => _data.Name == parameter.Name);
 
             if (item != null)

@@ -25,7 +25,7 @@ namespace daldenia.Pipe
 		public Server(Watchdog watchdog)
 		{
 			this.Watchdog = watchdog;
-			this.MainLoopProcess = new LoopProcess(watchdog, new LoopProcess.ProcessMethod(this.MainLoop), "pipe.read");
+			this.MainLoopProcess = new LoopProcess(watchdog, this.MainLoop, "pipe.read");
 		}
 
 		public void Start()

@@ -39,8 +39,8 @@ namespace daldenia.Statement
             this.CollectTask = new Task(watchdog);
             this.SyncTask = new Task(watchdog);
 
-            this.CollectProcess = new LoopProcess(watchdog, new LoopProcess.ProcessMethod(this.TryCollect), "statement.counter.collect", ProcessesDelay);
-            this.SyncProcess = new LoopProcess(watchdog, new LoopProcess.ProcessMethod(this.TrySynchronize), "statement.counter.sync", ProcessesDelay);
+            this.CollectProcess = new LoopProcess(watchdog, this.TryCollect, "statement.counter.collect", ProcessesDelay);
+            this.SyncProcess = new LoopProcess(watchdog, this.TrySynchronize, "statement.counter.sync", ProcessesDelay);
         }
         public void Start()
         {

@@ -10,10 +10,7 @@ namespace daldenia.Core.Time
         {
             if (value is DateTime)
             {
-                DateTime dt = (DateTime)value;
-                DateTime utcDt = dt.ToUniversalTime();
-                string json = utcDt.ToString(Time.FORMAT);
-                writer.WriteValue(json);
+                writer.WriteValue(((DateTime)value).ToUniversalTime().ToString(Time.FORMAT));
                 return;
             }
 
