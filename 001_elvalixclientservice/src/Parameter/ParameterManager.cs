@@ -46,7 +46,7 @@ namespace daldenia.Parameter
                 string name = data.Key;
                 Dictionary<string, object> parameterConfigData = data.Value;
 
-                this.ParameterStorage.Add(name, (ParameterType)int.Parse(parameterConfigData["type"].ToString()));
+                this.ParameterStorage.Add(name, (ParameterType)int.Parse(parameterConfigData[daldenia.Config.Config.KEY_PARAMETER_TYPE].ToString()));
             }
         }
 
@@ -61,7 +61,7 @@ namespace daldenia.Parameter
             {
                 string name = data.Key;
                 Dictionary<string, object> parameterConfigData = data.Value;
-                var values = ((JObject)parameterConfigData["values"]).ToObject<Dictionary<int, object>>();
+                var values = ((JObject)parameterConfigData[daldenia.Config.Config.KEY_PARAMETER_VALUES]).ToObject<Dictionary<int, object>>();
 
                 Parameter parameter = this.ParameterStorage.Get(name);
                 if (parameter == null)
