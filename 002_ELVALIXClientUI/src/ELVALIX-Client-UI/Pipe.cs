@@ -263,9 +263,9 @@ namespace alvobex.Pipe
                     // Dock
                     ProcessDockClient(args);
 
-                    string bpp = (string)args.Get("backup_dir_path");
-                    bool bd = (string)args.Get("backup_dir_path_auto") == "true";
-                    Ui.MainForm.SetBackupSettings(bpp, bd);
+                    string backupDirPath = (string)args.Get("backup_dir_path");
+                    bool backupDirPathAuto = (string)args.Get("backup_dir_path_auto") == "true";
+                    Ui.MainForm.SetBackupSettings(backupDirPath, backupDirPathAuto);
 
                     return;
                 }
